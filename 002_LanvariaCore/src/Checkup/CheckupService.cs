@@ -272,7 +272,7 @@ public sealed class CheckupService
             var res = await _runner.RunAsync(path, "-q", _opt.NvidiaSmiTimeout, ct).ConfigureAwait(false);
             // A run that did not complete, exited non-zero or printed nothing gives Unknown. No
             // conclusion is drawn from partial output.
-            if (res.Status != ProcessRunStatus.Completed || res.ExitCode != 0 || string.IsNullOrWhiteSpace(res.StdOut))
+            if (res.Status != ProcessStatus.Completed || res.ExitCode != 0 || string.IsNullOrWhiteSpace(res.StdOut))
             {
                 return Unknown("rebar", "Resizable BAR", "nvidia-smi n'a pas répondu correctement",
                     "Lanvaria n'a pas pu lire l'état de Resizable BAR : aucune conclusion n'est tirée.",

@@ -14,3 +14,8 @@ public interface IProcessElevation
 {
     bool IsElevated { get; }
 }
+
+/// <summary>
+/// Code de sortie, sortie standard (tronquée au-delà de la limite du lanceur) et statut.
+/// </summary>
+public sealed record ProcessResult(int ExitCode, string StdOut, ProcessStatus Status, bool Truncated = false);

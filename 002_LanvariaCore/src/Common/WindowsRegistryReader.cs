@@ -1,5 +1,4 @@
 using Microsoft.Win32;
-using Lanvaria.Core.Artifacts;
 
 namespace Lanvaria.Core.Common;
 
