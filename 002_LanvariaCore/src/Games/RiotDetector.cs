@@ -257,14 +257,14 @@ public sealed class RiotDetector : IGameDetector
         }
 
         return new InstalledGame(
-            productId: "riot:" + product,
-            name: name,
-            launcher: Launcher.Riot,
-            installPath: path,
-            sizeBytes: entry?.EstimatedSizeBytes ?? 0,
-            installDate: null,
-            lastPlayedSource: LastPlayedSource.Inconnu,
-            uninstallAction: action)
+            Id: "riot:" + product,
+            Name: name,
+            Launcher: Launcher.Riot,
+            InstallPath: path,
+            SizeBytes: entry?.EstimatedSizeBytes ?? 0,
+            LastPlayedUtc: null,
+            Source: LastPlayedSource.Inconnu,
+            Uninstall: action)
         {
             AppId = product,
             ManifestPath = yamlFile,

@@ -79,14 +79,14 @@ public sealed class RockstarDetector : IGameDetector
                     : new UninstallAction("command", program.UninstallString.Trim());
 
                 games.Add(new InstalledGame(
-                    productId: "rockstar:" + program.KeyName,
-                    name: program.DisplayName.Trim(),
-                    launcher: Launcher.Rockstar,
-                    installPath: path ?? string.Empty,
-                    sizeBytes: program.EstimatedSizeBytes ?? 0,
-                    installDate: null,
-                    lastPlayedSource: LastPlayedSource.Inconnu,
-                    uninstallAction: action)
+                    Id: "rockstar:" + program.KeyName,
+                    Name: program.DisplayName.Trim(),
+                    Launcher: Launcher.Rockstar,
+                    InstallPath: path ?? string.Empty,
+                    SizeBytes: program.EstimatedSizeBytes ?? 0,
+                    LastPlayedUtc: null,
+                    Source: LastPlayedSource.Inconnu,
+                    Uninstall: action)
                 {
                     AppId = program.KeyName,
                 });
@@ -130,7 +130,7 @@ public sealed class RockstarDetector : IGameDetector
             string? install;
             try
             {
-                install = _reg.GetString(hive, @"SOFTWARE\Rockstar Games\" + sub, "InstallFolder");
+                install = _reg.GetValue(hive, @"SOFTWARE\Rockstar Games\" + sub, "InstallFolder") as string;
             }
             catch (Exception)
             {
@@ -164,14 +164,14 @@ public sealed class RockstarDetector : IGameDetector
             // The subkey name is the only name available. Without an uninstall entry there is no
             // size either, so it is 0.
             games.Add(new InstalledGame(
-                productId: "rockstar:" + sub,
-                name: sub,
-                launcher: Launcher.Rockstar,
-                installPath: path,
-                sizeBytes: 0,
-                installDate: null,
-                lastPlayedSource: LastPlayedSource.Inconnu,
-                uninstallAction: GameDetectorSupport.SettingsFallback()) { AppId = sub });
+                Id: "rockstar:" + sub,
+                Name: sub,
+                Launcher: Launcher.Rockstar,
+                InstallPath: path,
+                SizeBytes: 0,
+                LastPlayedUtc: null,
+                Source: LastPlayedSource.Inconnu,
+                Uninstall: GameDetectorSupport.SettingsFallback()) { AppId = sub });
         }
     }
 

@@ -151,12 +151,12 @@ public sealed class UninstallKeyGameDetector : IGameDetector
                 // same key name collide.
                 games.Add(new InstalledGame(
                     Id: "autre:" + p.KeyName,
-                    DisplayName: p.DisplayName.Trim(),
+                    Name: p.DisplayName.Trim(),
                     Launcher: Launcher.Autre,
                     InstallPath: keep.Path,
                     SizeBytes: p.EstimatedSizeBytes ?? 0,
-                    LastPlayedAt: null,
-                    LastPlayedSource: LastPlayedSource.Inconnu,
+                    LastPlayedUtc: null,
+                    Source: LastPlayedSource.Inconnu,
                     Uninstall: string.IsNullOrWhiteSpace(p.UninstallString) ? GameDetectorSupport.SettingsFallback() : new UninstallAction("command", p.UninstallString!.Trim()))
                 { AppId = p.KeyName });
             }

@@ -1,10 +1,10 @@
 namespace Lanvaria.Core.Games;
 
 /// <summary>Malformed VDF text, with the line and column where it went wrong.</summary>
-public sealed class VdfFormatException : FormatException
+public sealed class VdfFormatException(string message, int line, int column) : FormatException(message)
 {
-    public int Line { get; }
-    public int Column { get; }
+    public int Line { get; } = line;
+    public int Column { get; } = column;
 }
 
 /// <summary>
