@@ -16,5 +16,5 @@ public sealed record CacheTarget(
     long LogicalSize,
     long FileCount,
     bool AccessDenied,
-    string? Refusal,
+    string? Refusal = null,
     bool Unreadable = false);

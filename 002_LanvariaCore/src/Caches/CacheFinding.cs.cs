@@ -14,7 +14,7 @@ public sealed record CacheFinding(
     IReadOnlyList<CacheTarget> Targets,
     IReadOnlyList<string> RunningProcesses,
     IReadOnlyList<string> Notes,
-    string? Error,
+    string? Error = null,
     IReadOnlyList<string>? ExpansionDenied = null)
 {
     /// <summary>Targets without a containment refusal; the totals below are summed over these, saturating instead of overflowing.</summary>
@@ -34,8 +34,8 @@ public sealed record CacheFinding(
     public bool IsEmpty => !Accepted.Any(t => t.SizeOnDisk > 0 || t.FileCount > 0);
 
     /// <summary>
-    /// Mode must be Trash or Delete, and at least one accepted target must hold allocated bytes.
+    /// Mode must be Contents or Folder, and at least one accepted target must hold allocated bytes.
     /// Files with zero SizeOnDisk, or bytes only under refused targets, leave nothing to clean.
     /// </summary>
-    public bool IsCleanable => Rule.Mode is RuleMode.Trash or RuleMode.Delete && Accepted.Any(t => t.SizeOnDisk > 0);
+    public bool IsCleanable => Rule.Mode is RuleMode.Contents or RuleMode.Folder && Accepted.Any(t => t.SizeOnDisk > 0);
 }

@@ -190,10 +190,10 @@ public static class CacheRuleLoader
         // rebuilds and requiresAdmin are required booleans too; processes defaults to an empty
         // list when absent.
         return new CacheRule(id, name, category, paths, description, risk,
-            rebuilds: Bool(e, "rebuilds", id), consequence: consequence,
-            processCheck: processes, officialCommand: officialCommand,
-            requiresAdmin: Bool(e, "requiresAdmin", id),
-            permanentDeleteAllowed: permanentAllowed, mode: mode);
+            Rebuilds: Bool(e, "rebuilds", id), Consequence: consequence,
+            Processes: processes, OfficialCommand: officialCommand,
+            RequiresAdmin: Bool(e, "requiresAdmin", id),
+            PermanentDeleteAllowed: permanentAllowed, Mode: mode);
     }
 
     private static string RequiredText(JsonElement e, string field, string id)

@@ -125,7 +125,7 @@ public sealed class CacheScanner {
 			foreach (string path in expanded.Paths) {
 				ct.ThrowIfCancellationRequested();
 				string? refusal = null;
-				if (rule.Mode is RuleMode.Directory or RuleMode.DirectoryContents) {
+				if (rule.Mode is RuleMode.Folder or RuleMode.Contents) {
 					// Cancellation is excluded from the catch so it reaches the caller instead of
 					// turning into a refusal.
 					try { refusal = CacheRuleSafety.Check(rule, path, _guard, _ctx); } catch (Exception ex) when (ex is not OperationCanceledException) { refusal = "Contrôle de sécurité impossible : " + ex.Message; }
@@ -140,7 +140,7 @@ public sealed class CacheScanner {
 				CacheTarget? measured = Measure(path, ct, out string? measureNote);
 				if (measureNote is not null) notes.Add(measureNote);
 				if (measured is null) continue;
-				if (rule.Mode == RuleMode.DirectoryContents && !measured.IsDirectory) {
+				if (rule.Mode == RuleMode.Contents && !measured.IsDirectory) {
 					targets.Add(new CacheTarget(path, false, 0, 0, 0, false, "Ce n'est pas un dossier."));
 					notes.Add("Ignoré : " + path + " : Ce n'est pas un dossier.");
 					continue;
@@ -314,7 +314,7 @@ public sealed class CacheScanner {
 				noteItems[index] = noteItems[index] with { RuleId = ruleId };
 			}
 		}
-		List<CacheFinding> cleanables = all.Where(f => f.Rule.Mode is RuleMode.Directory or RuleMode.DirectoryContents).ToList();
+		List<CacheFinding> cleanables = all.Where(f => f.Rule.Mode is RuleMode.Folder or RuleMode.Contents).ToList();
 
 		// Mode de suppression : définitive seulement si toutes les règles nettoyables l'autorisent et qu'au moins une trouvaille est nettoyable.
 		DeleteMethod method = cleanables.Count > 0
@@ -352,7 +352,7 @@ public sealed class CacheScanner {
 					// The safety check runs again on every selected target with a size,
 					// independently of the scan result.
 					try { refusal = CacheRuleSafety.Check(f.Rule, target.Path, _guard, _ctx); } catch (Exception ex) { refusal = "Contrôle de sécurité impossible : " + ex.Message; }
-					if (refusal is null && f.Rule.Mode == RuleMode.DirectoryContents && !target.IsDirectory) refusal = "Ce n'est pas un dossier.";
+					if (refusal is null && f.Rule.Mode == RuleMode.Contents && !target.IsDirectory) refusal = "Ce n'est pas un dossier.";
 					if (refusal is not null) { note(SelectionNoteKind.LeftOut, "Ignoré : " + target.Path + " : " + refusal, target.Path, f.Rule.Id); measured = false; }
 					else AddItem(items, byKey, f, target);
 				}
@@ -459,7 +459,7 @@ public sealed class CacheScanner {
 			item.Path = spelling;
 		}
 		item.IsDirectory |= t.IsDirectory;
-		item.ContentsOnly |= f.Rule.Mode == RuleMode.DirectoryContents && t.IsDirectory;
+		item.ContentsOnly |= f.Rule.Mode == RuleMode.Contents && t.IsDirectory;
 		// The same location measured by several rules counts once, at its largest size, never as a
 		// sum.
 		item.Size = Math.Max(item.Size, t.SizeOnDisk);

@@ -10,4 +10,12 @@ public sealed class RuleFormatException : Exception
 
     /// <summary>The field that triggered the rejection (e.g. "id", "paths[0]").</summary>
     public string? Field { get; }
+
+    /// <summary>The message names the rule (or file) and the field, then the reason.</summary>
+    public RuleFormatException(string? ruleId, string? field, string message)
+        : base($"« {ruleId} », {field} : {message}")
+    {
+        RuleId = ruleId;
+        Field = field;
+    }
 }

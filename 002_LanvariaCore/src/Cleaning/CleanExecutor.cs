@@ -70,7 +70,7 @@ public sealed class CleanExecutor
     /// <summary>
     /// The tag reader handed to the <see cref="SafeTreeWalker"/>. <c>internal</c>, for tests only.
     /// </summary>
-    internal Func<string, Uninstall.TagInfo, Uninstall.TagInfo> TagReader { get; set; } = Uninstall.Uninstaller.ReadTag;
+    internal Func<string, TagInfo, TagInfo> TagReader { get; set; } = Uninstall.Uninstaller.ReadTag;
 
     /// <summary>
     /// Runs immediately before one of the walker's permanent removals. <c>internal</c>, for tests
@@ -85,7 +85,7 @@ public sealed class CleanExecutor
     public static IDeleter DefaultDeleters(DeleteMethod method) =>
         method == DeleteMethod.Permanent
             ? new PermanentDeleter()
-            : new RecycleBinDeleter(thresholdBytes: 1024L * 1024 * 1024);
+            : new RecycleBinDeleter(unknownCapacityThreshold: 1024L * 1024 * 1024);
 
     /// <summary>
     /// The default free‑space probe: <c>DriveInfo.AvailableFreeSpace</c>, the free space available

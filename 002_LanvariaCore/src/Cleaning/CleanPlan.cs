@@ -64,7 +64,7 @@ public sealed record CleanPlan(
     internal static bool IsOldInstallerExemption(PathGuard guard, CleanItem i,
         string? kind, DeleteMethod method, bool requiresAdmin) =>
         string.Equals(kind, OldInstallersKind, StringComparison.Ordinal)
-        && method == DeleteMethod.Reversible && !requiresAdmin && !i.IsDirectory && !i.ContentsOnly
+        && method == DeleteMethod.RecycleBin && !requiresAdmin && !i.IsDirectory && !i.ContentsOnly
         && guard.MayRecycleOldInstaller(i.Path, out _);
 
     /// <summary>

@@ -5,6 +5,13 @@ public sealed class VdfFormatException : FormatException
 {
     public int Line { get; }
     public int Column { get; }
+
+    public VdfFormatException(string message, int line, int column)
+        : base($"{message} (ligne {line}, colonne {column})")
+    {
+        Line = line;
+        Column = column;
+    }
 }
 
 /// <summary>

@@ -21,9 +21,9 @@ public interface IStartupFiles
     string Publisher(string path);
 
     /// <summary>
-    /// Résout un raccourci <c>.lnk</c> en (nom, commande), ou null.
+    /// Résout un raccourci <c>.lnk</c> en (cible, arguments), ou null.
     /// </summary>
-    (string Name, string Command)? ResolveShortcut(string lnkPath);
+    (string Target, string Arguments)? ResolveShortcut(string lnkPath);
 
     /// <summary>
     /// Empreinte du fichier situé sur <paramref name="path"/> ; null par défaut.

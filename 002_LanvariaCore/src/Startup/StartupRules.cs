@@ -67,7 +67,7 @@ public static class StartupRulesLoader
     }
 
     public static StartupRules LoadDefault(string rulesDirectory)
-        => RulesFileRestore.LoadDefault(rulesDirectory, DefaultFileName, FileId, EmbeddedJson, Load, Parse);
+        => RulesFileRestore.LoadDefault(rulesDirectory, DefaultFileName, FileId, EmbeddedJson, Load, Parse, null);
 
     public static StartupRules LoadEmbedded() => Parse(EmbeddedJson());
 
@@ -137,7 +137,7 @@ public static class StartupRulesLoader
                 // refused. Only the three proposable categories pass, and matching is
                 // case-sensitive.
                 if (!Enum.TryParse<StartupCategory>(rawCategory, ignoreCase: false, out var category)
-                    || category is not (StartupCategory.Lanceur or StartupCategory.Surcouche or StartupCategory.Outil)
+                    || category is not (StartupCategory.Launcher or StartupCategory.Overlay or StartupCategory.Outil)
                     || char.IsDigit(rawCategory[0]))
                     throw new RuleFormatException(FileId, at + ".category", "Launcher, Overlay ou Outil attendu (Indispensable est réservé à doNotDisable)");
                 rules.Add(new StartupRule(name, category, Patterns(item, at), Required(item, "why", at), Optional(item, "note", at)));

@@ -37,14 +37,14 @@ public sealed class WindowsScheduledTasks : IScheduledTasks
     /// <c>\Microsoft\Windows\</c> est toujours ignoré avec tout son sous-arbre. Seules les tâches
     /// déclenchées au démarrage ou à l'ouverture de session sont retenues.
     /// </remarks>
-    public IReadOnlyList<(string Chemin, string Command, bool Enabled)> LogonTasks()
+    public IReadOnlyList<(string Name, string Command, bool Enabled)> LogonTasks()
     {
         // Each call gets a fresh list, so Notes only reflects the latest read, even if an earlier
         // timed-out thread finishes later.
         List<string> notes = new();
         _notes = notes;
 
-        List<(string Chemin, string Command, bool Enabled)>? result = null;
+        List<(string Name, string Command, bool Enabled)>? result = null;
         Exception? error = null;
         Thread thread = new(() =>
         {
@@ -74,7 +74,7 @@ public sealed class WindowsScheduledTasks : IScheduledTasks
     }
 
     /// <summary>Corps bloquant (COM STA) du thread dédié, exécuté sous la garde de timeout.</summary>
-    private static List<(string Chemin, string Command, bool Enabled)> ReadBlocking()
+    private static List<(string Name, string Command, bool Enabled)> ReadBlocking()
     {
         Type? type = Type.GetTypeFromProgID("Schedule.Service")
             ?? throw new InvalidOperationException("Planificateur de tâches indisponible");
@@ -87,7 +87,7 @@ public sealed class WindowsScheduledTasks : IScheduledTasks
             dynamic s = service;
             s.Connect();
             root = s.GetFolder("\\");
-            List<(string Chemin, string Command, bool Enabled)> list = new();
+            List<(string Name, string Command, bool Enabled)> list = new();
             Walk(root, list, 0);
             return list;
         }
@@ -162,7 +162,7 @@ public sealed class WindowsScheduledTasks : IScheduledTasks
     /// <summary>Une tâche déclenchée au démarrage ou à l'ouverture de session (BOOT=8/LOGON=9) :
     /// chemin, commande de la première action EXEC non vide (vide s'il n'y en a pas) et état ;
     /// <c>null</c> si aucun de ces déclencheurs.</summary>
-    private static (string Chemin, string Command, bool Enabled)? Read(object task)
+    private static (string Name, string Command, bool Enabled)? Read(object task)
     {
         dynamic d = task;
         object? definition = null, triggers = null, actions = null;
