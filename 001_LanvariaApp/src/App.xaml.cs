@@ -530,7 +530,7 @@ public partial class App : Application
             services.AddSingleton<IStartupToggleService>(_ => StartupToggleService.ForThisMachine());
             // This launcher is built without the journal, unlike the one used for elevated
             // cleaning.
-            services.AddSingleton<IStartupElevation>(_ => new LauncherStartupElevation(new ElevationLauncher()));
+            services.AddSingleton<IStartupElevation>(_ => new LauncherStartupElevation(new ElevationLauncher(null)));
 
             services.AddSingleton<IStartupActionJournal>(sp => new JournalStartupActionJournal(
                 sp.GetRequiredService<JournalRepository>(), sp.GetRequiredService<HistoryStatus>()));

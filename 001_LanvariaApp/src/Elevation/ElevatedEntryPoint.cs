@@ -139,8 +139,8 @@ public static class ElevatedEntryPoint
         var guard = new PathGuard(ctx);
 
         var build = ElevatedPlanner.Build(request, env.LoadRules(), env.Expander(), guard, ctx);
-        var executor = new CleanExecutor(guard, null, _ => new PermanentDeleter());
-        var report = executor.ExecuteAsync(build.Plan).GetAwaiter().GetResult();
+        var executor = new CleanExecutor(guard, null, _ => new PermanentDeleter(), CleanExecutor.DefaultFreeSpace);
+        var report = executor.ExecuteAsync(build.Plan, null, CancellationToken.None).GetAwaiter().GetResult();
 
         // Refused entries come before executed ones, and planner notes come before executor notes.
         report = report with

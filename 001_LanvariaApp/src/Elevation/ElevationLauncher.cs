@@ -371,7 +371,7 @@ public sealed class ElevationLauncher : IElevatedStartupRunner
                     DeleteMethod.Permanent, false, false,
                     unknown ? "Résultat inconnu : le nettoyage en mode administrateur n'a pas renvoyé de rapport."
                             : result.Error ?? "Résultat inconnu : le nettoyage en mode administrateur n'a pas renvoyé de rapport.")
-                { Failure = CleanFailure.Internal }, now);
+                { Failure = CleanFailure.Unexpected }, now);
         }
         catch (Exception ex)
         {
