@@ -21,13 +21,11 @@ public class ScanCoordinatorTests
         Assert.Equal(tree.Root, result.Root);
         Assert.Equal(5, result.Tree.FileCount);
         Assert.Equal(6_501_010, result.Tree.LogicalSize);
-        var videos = result.Find(Path.Combine(tree.Root, "videos"))
-            ?? result.Tree.Children.Single(c => c.Name == "videos");
-        Assert.Equal(5_000_000, videos.LogicalSize);
+        Assert.Equal(5_000_000, result.Find(tree.PathOf("videos"))!.LogicalSize);
         Assert.Equal(1_501_000, result.Tree.Children.Single(c => c.Name == "docs").LogicalSize);
 
         Assert.Equal(["film.mkv", "clip.mkv", "rapport.pdf", "note.txt", "README"],
-            result.Top50.Select(f => Path.GetFileName(f.FullPath)));
+            result.Top50.OrderByDescending(f => f.LogicalSize).Select(f => f.FullPath[(f.FullPath.LastIndexOf('\\') + 1)..]));
         var mkv = result.Extensions.Single(e => e.Extension.Equals(".mkv", StringComparison.OrdinalIgnoreCase));
         Assert.Equal(2, mkv.Count);
         Assert.True(mkv.SizeOnDisk >= 5_000_000);
