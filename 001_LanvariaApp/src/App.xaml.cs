@@ -13,6 +13,7 @@ using Lanvaria.App.Services;
 using Lanvaria.App.Theme;
 using Lanvaria.App.ViewModels;
 using Lanvaria.App.Views;
+using Lanvaria.Core.Backup.KnownLocations;
 using Lanvaria.Core.Cleaning;
 using Lanvaria.Core.Common;
 using Lanvaria.Core.Drives;
@@ -69,7 +70,7 @@ public partial class App : Application
         // A demo directory that was asked for but is invalid stops startup with exit code 2, and
         // no window is shown.
         if (leftoverDemoDirectory is not null
-            && !LeftoverDemo.TryCreate(leftoverDemoDirectory, localAppData, ref leftoverDemo, ref leftoverDemoError))
+            && !LeftoverDemo.TryCreate(leftoverDemoDirectory, localAppData, out leftoverDemo, out leftoverDemoError))
         {
             MessageBox.Show(leftoverDemoError, "Lanvaria", MessageBoxButton.OK, MessageBoxImage.Warning);
             Shutdown(2);
@@ -258,8 +259,8 @@ public partial class App : Application
         var cleaning = services.GetRequiredService<CleaningSession>();
         var maintenance = new DatabaseMaintenance(
             services.GetRequiredService<LanvariaDb>(),
-            isBusy: () => scans.IsScanning || cleaning.IsCleaning,
-            crashLog: new CrashLog(CrashLog.DefaultPath, 1024 * 1024));
+            busy: () => scans.IsScanning || cleaning.IsCleaning,
+            log: new CrashLog(CrashLog.DefaultPath, 1024 * 1024));
 
         // Runs at SystemIdle, the lowest priority. If a scan or clean is running at that moment,
         // the vacuum is skipped for this session and not retried. isBusy also lets the maintenance
@@ -460,14 +461,14 @@ public partial class App : Application
         // A foreach variable is a fresh copy on each pass, so each lambda keeps its own risk.
         // GetServices returns the sources in registration order: three cache sources, two leftover
         // sources, games, then duplicates, seven in all.
-        foreach (var risk in new[] { RiskLevel.Safe, RiskLevel.Interesting, RiskLevel.Risky })
+        foreach (var risk in new[] { RiskLevel.Safe, RiskLevel.Decide, RiskLevel.Risky })
         {
             services.AddSingleton<IRecoverableSource>(sp =>
                 new CacheRecoverableSource(sp.GetRequiredService<CleaningSession>(), risk));
         }
 
         // Leftovers have no Safe source, only Interesting and Risky.
-        foreach (var risk in new[] { RiskLevel.Interesting, RiskLevel.Risky })
+        foreach (var risk in new[] { RiskLevel.Decide, RiskLevel.Risky })
         {
             services.AddSingleton<IRecoverableSource>(sp =>
                 new LeftoverRecoverableSource(sp.GetRequiredService<LeftoversViewModel>(), risk));
@@ -552,7 +553,7 @@ public partial class App : Application
             sp.GetRequiredService<IFolderPicker>(),
             sp.GetRequiredService<IShellActions>(),
             sp.GetRequiredService<HistoryStatus>(),
-            ruleSetDirectory: Path.Combine(AppContext.BaseDirectory, "rules")));
+            rulesDirectory: Path.Combine(AppContext.BaseDirectory, "rules")));
 
         // The window is a single instance, but pages are transient: each navigation gets a new
         // page, while the singleton view models keep their state.

@@ -50,19 +50,19 @@ public sealed class TreemapControl : FrameworkElement
             new FrameworkPropertyMetadata(0d, FrameworkPropertyMetadataOptions.AffectsRender));
 
     // Dynamic resources: the control subscribes to palette changes on its own.
-    private static readonly DependencyProperty PaletteProbeProperty = RenderProperty(nameof(PaletteProbe), typeof(Brush));
-    private static readonly DependencyProperty LabelBrushProperty = RenderProperty(nameof(LabelBrush), typeof(Brush));
-    private static readonly DependencyProperty AccentBrushProperty = RenderProperty(nameof(AccentBrush), typeof(Brush));
-    private static readonly DependencyProperty BackgroundBrushProperty = RenderProperty(nameof(BackgroundBrush), typeof(Brush));
-    private static readonly DependencyProperty FontProperty = RenderProperty(nameof(Font), typeof(FontFamily));
+    private static readonly DependencyProperty PaletteProbeProperty = RenderProperty("PaletteProbe", typeof(Brush));
+    private static readonly DependencyProperty LabelBrushProperty = RenderProperty("LabelBrush", typeof(Brush));
+    private static readonly DependencyProperty AccentBrushProperty = RenderProperty("AccentBrush", typeof(Brush));
+    private static readonly DependencyProperty BackgroundBrushProperty = RenderProperty("BackgroundBrush", typeof(Brush));
+    private static readonly DependencyProperty FontProperty = RenderProperty("Font", typeof(FontFamily));
 
     // Layout metrics from the theme; a change to them relayouts (see OnPropertyChanged).
-    private static readonly DependencyProperty NameSizeProperty = LayoutProperty(nameof(NameSize));
-    private static readonly DependencyProperty DetailSizeProperty = LayoutProperty(nameof(DetailSize));
-    private static readonly DependencyProperty NameLineProperty = LayoutProperty(nameof(NameLine));
-    private static readonly DependencyProperty DetailLineProperty = LayoutProperty(nameof(DetailLine));
-    private static readonly DependencyProperty GapProperty = LayoutProperty(nameof(Gap));
-    private static readonly DependencyProperty NestMinProperty = LayoutProperty(nameof(NestMin));
+    private static readonly DependencyProperty NameSizeProperty = LayoutProperty("NameSize");
+    private static readonly DependencyProperty DetailSizeProperty = LayoutProperty("DetailSize");
+    private static readonly DependencyProperty NameLineProperty = LayoutProperty("NameLine");
+    private static readonly DependencyProperty DetailLineProperty = LayoutProperty("DetailLine");
+    private static readonly DependencyProperty GapProperty = LayoutProperty("Gap");
+    private static readonly DependencyProperty NestMinProperty = LayoutProperty("NestMin");
 
     public TreemapControl()
     {

@@ -47,8 +47,8 @@ public sealed partial class DashboardViewModel : ScanAwareViewModel
         Recoverable =
         [
             new(RiskLevel.Safe),
-            new(RiskLevel.Low),
-            new(RiskLevel.Maybe),
+            new(RiskLevel.Decide),
+            new(RiskLevel.Risky),
         ];
         foreach (var source in _sources)
         {
@@ -196,7 +196,7 @@ public sealed partial class DashboardViewModel : ScanAwareViewModel
             // Completed or Cancelled.
             AnalysisSummarySeverity = report.End switch
             {
-                GlobalAnalysisEnd.Completed when report.NotCompleted.Count == 0 => InfoBarSeverity.Success,
+                GlobalAnalysisEnd.Finished when report.NotCompleted.Count == 0 => InfoBarSeverity.Success,
                 GlobalAnalysisEnd.Cancelled => InfoBarSeverity.Informational,
                 _ => InfoBarSeverity.Warning,
             };

@@ -1,3 +1,4 @@
+using System.IO;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Lanvaria.Core.Common;
 using Lanvaria.Core.Scan;
