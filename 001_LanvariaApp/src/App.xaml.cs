@@ -454,8 +454,8 @@ public partial class App : Application
             sp.GetRequiredService<IGameActionJournal>(),
             sp.GetRequiredService<IShellActions>(),
             sp.GetRequiredService<IUiDispatcher>(),
-            machineDependencies: GamesViewModel.MachineDependencies,
-            staleAfterMonths: () => sp.GetRequiredService<SettingsRepository>().StaleGameMonths));
+            dependencies: GamesViewModel.MachineDependencies,
+            staleMonths: () => sp.GetRequiredService<SettingsRepository>().StaleGameMonths));
 
         // A foreach variable is a fresh copy on each pass, so each lambda keeps its own risk.
         // GetServices returns the sources in registration order: three cache sources, two leftover

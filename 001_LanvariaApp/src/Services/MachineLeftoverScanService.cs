@@ -1,3 +1,4 @@
+using System.IO;
 using Lanvaria.Core.Common;
 using Lanvaria.Core.Games;
 using Lanvaria.Core.Software;

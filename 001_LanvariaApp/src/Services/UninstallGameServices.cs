@@ -31,7 +31,7 @@ public sealed class JournalGameActionJournal : IGameActionJournal
             // raw value. Both entries share one timestamp.
             var id = _journal.BeginOperation(Kind, entry.Title, Math.Max(0L, entry.SizeBytes), now);
             _journal.LogAction(id, entry.Path ?? "", entry.SizeBytes, entry.Action, entry.Success, entry.Error, now);
-            _journal.EndOperation(id);
+            _journal.EndOperation(id, null, null);
         }
         catch (Exception)
         {

@@ -664,7 +664,7 @@ public sealed partial class DuplicatesViewModel : ScanAwareViewModel
     {
         try
         {
-            var data = await _games.GetAsync(forceRefresh: false, ct);
+            var data = await _games.GetAsync(refresh: false, ct);
 
             return data.Games
                 .SelectMany(static g => (new[] { g.InstallPath }).Concat(g.AdditionalInstallPaths ?? Array.Empty<string>()))

@@ -28,7 +28,7 @@ public sealed class GameRecoverableSource : IRecoverableSource, IMeasuredSource
     public const string HintText =
         "à libérer en désinstallant via le launcher";
 
-    public RiskLevel Risk => RiskLevel.Attention;
+    public RiskLevel Risk => RiskLevel.Decide;
 
     public string Hint => HintText;
 

@@ -466,20 +466,20 @@ public sealed partial class GamesViewModel : ObservableObject
     private static GameBadge StaleBadge(InstalledGame g, int months)
     {
         var size = GameRowViewModel.SizeOrDash(g.SizeBytes);
-        return g.Source == LastPlayedSource.FolderMtime
+        return g.Source == LastPlayedSource.FichierLePlusRecent
             ? new GameBadge(GameBadgeKind.Stale, $"Aucun fichier modifié depuis {months} mois", $"Aucun fichier de son dossier n'a changé depuis plus de {months} mois : ni lancé ni mis à jour, sans doute. " + $"Le désinstaller libérerait {size}.")
             : new GameBadge(GameBadgeKind.Stale, $"Non lancé depuis {months} mois", g.LastPlayedUtc is null ? "Le launcher n'a enregistré aucun lancement de ce jeu." : $"Pas lancé depuis plus de {months} mois : le désinstaller libérerait {size}.");
     }
 
     /// <summary>Copie le jeu avec sa date estimée : seuil, tri et badge d'ancienneté repris à l'identique.</summary>
     private static InstalledGame Estimated(InstalledGame g, DateTime whenUtc) =>
-        g with { LastPlayedUtc = whenUtc, Source = LastPlayedSource.FolderMtime };
+        g with { LastPlayedUtc = whenUtc, Source = LastPlayedSource.FichierLePlusRecent };
 
     /// <summary>
     /// Date des fichiers seulement pour les jeux dont le launcher n'a donné aucune date :
     /// un jeu jamais lancé n'apparaît jamais dans ses données, et c'est lui qui manque au
     /// seuil « à désinstaller ». Le tri et le nombre de jeux au seuil se complètent
-    /// alors ; le badge le signale (<see cref="LastPlayedSource.FolderMtime"/>).
+    /// alors ; le badge le signale (<see cref="LastPlayedSource.FichierLePlusRecent"/>).
     /// </summary>
     private void StartEstimates()
     {

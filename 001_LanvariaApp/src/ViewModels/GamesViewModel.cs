@@ -4,14 +4,11 @@ using System.Windows;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Win32;
 using Lanvaria.App.Dialogs;
-using Lanvaria.App.Infrastructure;
 using System.Collections.Generic;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using Lanvaria.Core.Games;
-using Lanvaria.Core.Safety;
-using Lanvaria.Core.Tools;
 
 namespace Lanvaria.App.ViewModels;
 
@@ -51,7 +48,7 @@ public sealed partial class GameRowViewModel : ObservableObject
     /// <summary>Vrai pour les launchers qui ne donnent pas la date du dernier lancement,
     /// qu'il faut donc estimer depuis les fichiers du jeu sur le disque.</summary>
     internal bool NeedsEstimate =>
-        Original.LastPlayedUtc is null && Original.Source != LastPlayedSource.None && CanOpenFolder;
+        Original.LastPlayedUtc is null && Original.Source != LastPlayedSource.Launcher && CanOpenFolder;
 
     internal void ApplyEstimate(InstalledGame estimated, bool stale, IReadOnlyList<GameBadge> badges, DateTime nowUtc)
     {
@@ -124,7 +121,7 @@ public sealed partial class GameRowViewModel : ObservableObject
         Launcher.Epic => "Epic Games",
         Launcher.Ubisoft => "Ubisoft Connect",
         Launcher.Rockstar => "Rockstar",
-        Launcher.Battlenet => "Battle.net",
+        Launcher.BattleNet => "Battle.net",
         Launcher.Riot => "Riot",
         _ => "Autre"
     };
@@ -133,7 +130,7 @@ public sealed partial class GameRowViewModel : ObservableObject
     {
         if (game.LastPlayedUtc is not { } lastPlayed)
         {
-            return ("inconnu", game.Source == LastPlayedSource.None
+            return ("inconnu", game.Source == LastPlayedSource.Launcher
                 ? "Le launcher n'a enregistré aucun lancement de ce jeu."
                 : "Le launcher ne donne pas la date du dernier lancement.");
         }
@@ -141,7 +138,7 @@ public sealed partial class GameRowViewModel : ObservableObject
         var absolute = Local(lastPlayed).ToString("dd/MM/yyyy HH:mm", Fr.Culture);
         var relative = Relative(lastPlayed, nowUtc);
         // Dates estimated from file times get an "(estimé)" suffix and the explanatory tooltip.
-        return game.Source == LastPlayedSource.FileTimes
+        return game.Source == LastPlayedSource.FichierLePlusRecent
             ? (relative + " (estimé)", absolute + ". " + EstimatedToolTip)
             : (relative, absolute);
     }

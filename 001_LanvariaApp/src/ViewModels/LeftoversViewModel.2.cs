@@ -615,7 +615,7 @@ public sealed partial class LeftoversViewModel : ObservableObject
 
             var request = new LeftoverPreviewRequest(token, ticked
                 .Select(r => new LeftoverPreviewItem(r.Path, r.Size, r.ConfidenceText, r.Warnings,
-                    r.Risk == RiskLevel.Caution, r.IsPartial, r.ScoredUnderIncompleteList))
+                    r.Risk == RiskLevel.Risky, r.IsPartial, r.ScoredUnderIncompleteList))
                 .ToList());
             var dialog = await _session.OpenLeftoverPreviewAsync(request, _shell);
             if (dialog is null)
@@ -829,8 +829,8 @@ public sealed partial class LeftoversViewModel : ObservableObject
             .Select(e => new LeftoverFailureRow(
                 e.Path,
                 ByteFormat.Format(e.Size),
-                e.Failure == CleanFailure.TooLargeForMachine ? TooLargeReason : e.Error ?? "Échec : laissé en place.",
-                e.Failure == CleanFailure.TooLargeForMachine))
+                e.Failure == CleanFailure.TooLargeForRecycleBin ? TooLargeReason : e.Error ?? "Échec : laissé en place.",
+                e.Failure == CleanFailure.TooLargeForRecycleBin))
             .ToList()
         : Array.Empty<LeftoverFailureRow>();
 

@@ -95,7 +95,7 @@ public sealed partial class LeftoverRowViewModel : ObservableObject
     public string ConfidenceText => $"Confiance {Confidence} · {ConfidenceLabel}";
 
     /// <summary>Critical stays Critical; every other candidate is shown as Care.</summary>
-    public RiskLevel Risk => Candidate.Risk == RiskLevel.Critical ? RiskLevel.Critical : RiskLevel.Care;
+    public RiskLevel Risk => Candidate.Risk == RiskLevel.Risky ? RiskLevel.Risky : RiskLevel.Decide;
 
     /// <summary>Machine-wide when deleting needs admin rights, or when the folder is not under
     /// AppData.</summary>
