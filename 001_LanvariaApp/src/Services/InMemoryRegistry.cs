@@ -54,6 +54,9 @@ public sealed class InMemoryRegistry : IRegistryReader, IRegistryWriter
         }
     }
 
+    /// <summary>A stored string reads as "REG_SZ"; any other value, or none, as null.</summary>
+    public string? GetValueKind(Hive h, string key, string name) => GetValue(h, key, name) is string ? "REG_SZ" : null;
+
     public IReadOnlyList<string> ValueNames(Hive h, string key)
     {
         lock (_gate)

@@ -79,7 +79,7 @@ public sealed class SqliteHistoryStore : IHistoryStore
             {
                 long id = reader.GetInt64(0);
                 if (!methods.TryGetValue(id, out List<DeleteMethod>? list)) methods[id] = list = new List<DeleteMethod>();
-                list.Add(reader.GetString(1) == "Permanent" ? DeleteMethod.Permanent : DeleteMethod.Archive);
+                list.Add(reader.GetString(1) == "Permanent" ? DeleteMethod.Permanent : DeleteMethod.RecycleBin);
             }
         }
 

@@ -53,7 +53,7 @@ public sealed class StartupDemo
 
         Run(Hive.CurrentUser, "AncienOutil", Path.Combine(programFiles, @"AncienOutil\outil.exe"), "/tray", publisher: null, exists: false);
 
-        Run(Hive.LocalMachine, "DemoVendor Helper", Path.Combine(programFiles, @"DemoVendor\helper.exe"), "--background", "DemoVendor");
+        Run(Hive.LocalMachine64, "DemoVendor Helper", Path.Combine(programFiles, @"DemoVendor\helper.exe"), "--background", "DemoVendor");
 
         // Un élément désactivé, pour que l'interrupteur ait deux positions à montrer.
 

@@ -227,8 +227,8 @@ public sealed partial class CheckCardViewModel : ObservableObject
         State = r.State switch
         {
             CheckState.Ok => CardState.Ok,
-            CheckState.Advice => CardState.Conseil,
-            CheckState.Action => Id == CheckupGroups.VbsId ? CardState.Conseil : CardState.Attention,
+            CheckState.Conseil => CardState.Conseil,
+            CheckState.Attention => Id == CheckupGroups.VbsId ? CardState.Conseil : CardState.Attention,
             _ => CardState.Inconnu,
         };
         // The first decision folds an OK card and opens any other. After that, a non-OK result

@@ -105,17 +105,17 @@ public sealed partial class StartupRowViewModel : ObservableObject
     /// </summary>
     public static string SourceLabelOf(StartupSource s) => s switch
     {
-        StartupSource.RegistryUser       => "Registre (utilisateur)",
-        StartupSource.RegistryMachine    => "Registre (tous les utilisateurs)",
-        StartupSource.RegistryMachineWow => "Registre (tous les utilisateurs)",
-        StartupSource.FolderUser         => "Dossier Démarrage",
-        StartupSource.FolderMachine      => "Dossier Démarrage (tous les utilisateurs)",
-        StartupSource.TaskScheduler      => "Tâche planifiée",
+        StartupSource.RunHkcu            => "Registre (utilisateur)",
+        StartupSource.RunHklm            => "Registre (tous les utilisateurs)",
+        StartupSource.RunHklm32          => "Registre (tous les utilisateurs)",
+        StartupSource.DossierUtilisateur => "Dossier Démarrage",
+        StartupSource.DossierCommun      => "Dossier Démarrage (tous les utilisateurs)",
+        StartupSource.TachePlanifiee     => "Tâche planifiée",
         _                                => s.ToString(),
     };
 
     /// <summary>L'entrée est une tâche planifiée.</summary>
-    public bool IsTask => Source == StartupSource.TaskScheduler;
+    public bool IsTask => Source == StartupSource.TachePlanifiee;
 
     /// <summary>La ligne porte un interrupteur : entrée basculable qui n'est pas une tâche planifiée.</summary>
     public bool HasSwitch => Entry.CanToggle && !IsTask;

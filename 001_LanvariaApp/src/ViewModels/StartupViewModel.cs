@@ -673,10 +673,10 @@ public sealed partial class StartupViewModel : ObservableObject
         // Reason is left null whenever the new state was verified. A null command is journaled as
         // an empty string.
         var entryForJournal = new StartupActionEntry(
-            Outcome: outcome,
-            Command: entry.Command ?? "",
-            Verified: acted,
-            Reason: acted ? null : actionReason);
+            Title: outcome,
+            Path: entry.Command ?? "",
+            Success: acted,
+            Error: acted ? null : actionReason);
         try
         {
             await Task.Run(() => _journal.Record(entryForJournal));
@@ -744,10 +744,10 @@ public sealed partial class StartupViewModel : ObservableObject
     /// visibles dans leur propre groupe à la fin.</summary>
     private static readonly (StartupCategory Category, string Label)[] CategoryOrder =
     {
-        (StartupCategory.Essential, "Indispensables"),
+        (StartupCategory.Indispensable, "Indispensables"),
         (StartupCategory.Launcher, "Launchers"),
         (StartupCategory.Overlay, "Overlays"),
-        (StartupCategory.Tool, "Outils"),
-        (StartupCategory.Unknown, "Inconnues"),
+        (StartupCategory.Outil, "Outils"),
+        (StartupCategory.Inconnu, "Inconnues"),
     };
 }
