@@ -13,6 +13,7 @@ using Lanvaria.App.Services;
 using Lanvaria.App.Theme;
 using Lanvaria.App.ViewModels;
 using Lanvaria.App.Views;
+using Lanvaria.Core.Backup.KnownLocations;
 using Lanvaria.Core.Cleaning;
 using Lanvaria.Core.Common;
 using Lanvaria.Core.Drives;
@@ -409,7 +410,7 @@ public partial class App : Application
             sp.GetRequiredService<IRecycleBinEmptier>(),
             sp.GetRequiredService<IProcessCloser>(),
             sp.GetRequiredService<IUiDispatcher>(),
-            leftoverDeletionCheck: leftoverCheck)
+            leftoverCheck: leftoverCheck)
         {
             DownloadsFolder = filesDemo?.Downloads ?? RealDownloads(),
             InstallerMaxAgeDays = () => sp.GetRequiredService<SettingsRepository>().InstallerMaxAgeDays,

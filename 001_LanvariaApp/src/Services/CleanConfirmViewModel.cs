@@ -3,6 +3,7 @@ namespace Lanvaria.App.Services;
 using Lanvaria.Core.Caches;
 using Lanvaria.Core.Cleaning;
 using Lanvaria.Core.Common;
+using Lanvaria.App.ViewModels;
 
 /// <summary>
 /// A plain, named note for the preview, with an optional hint.

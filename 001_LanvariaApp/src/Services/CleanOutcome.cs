@@ -178,7 +178,7 @@ public sealed class CleanOutcome
                             anyFailed = true;
                             // Oversized items are gathered apart: when they are the only thing
                             // stopping the bin from freeing anything, that says why, in one place.
-                            if (entry.Failure == CleanFailure.TooLargeForBin)
+                            if (entry.Failure == CleanFailure.TooLargeForRecycleBin)
                             {
                                 tooLarge.Add(entry);
                                 tooLargeBytes = Saturating.Add(tooLargeBytes, entry.Size);
@@ -195,7 +195,7 @@ public sealed class CleanOutcome
                             entry.Success
                                 ? "Réussi"
                                 : entry.Locked ? "Verrouillé"
-                                : entry.Failure == CleanFailure.TooLargeForBin ? "Trop volumineux pour la corbeille"
+                                : entry.Failure == CleanFailure.TooLargeForRecycleBin ? "Trop volumineux pour la corbeille"
                                 : "Échec",
                             entry.Error,
                             entry.Success));

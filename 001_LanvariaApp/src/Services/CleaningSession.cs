@@ -4,6 +4,8 @@ using Lanvaria.Core.Common;
 using Lanvaria.Core.Files;
 using Lanvaria.Core.Scan;
 using Lanvaria.Core.Software;
+using System.IO;
+using Lanvaria.App.ViewModels;
 using System.Text.RegularExpressions;
 using CleanConfirmViewModel = Lanvaria.App.ViewModels.CleanConfirmViewModel;
 
@@ -188,26 +190,26 @@ public sealed class CleaningSession
 
     /// <summary>Le risque applicable à cette constatation : une règle « outil externe » compte toujours comme risque modéré.</summary>
     public static RiskLevel EffectiveRisk(CacheFinding f) =>
-        f.Rule.Mode == RuleMode.ExternalTool ? RiskLevel.Moderate : f.Rule.Risk;
+        f.Rule.Mode == RuleMode.RecycleBin ? RiskLevel.Decide : f.Rule.Risk;
 
     /// <summary>La taille occupée sur disque par la constatation.</summary>
     public static long Size(CacheFinding f) => f.SizeOnDisk;
 
     /// <summary>Une règle outil dont au moins une cible lisible contient quelque chose.</summary>
     public static bool HasBinContent(CacheFinding f) =>
-        f.Rule.Mode == RuleMode.ExternalTool
+        f.Rule.Mode == RuleMode.RecycleBin
         && f.Targets.Any(t => t.Refusal is null && !t.Unreadable && !t.AccessDenied
             && (t.SizeOnDisk > 0 || t.FileCount > 0));
 
     /// <summary>Une ligne peut-elle être cochée ?</summary>
     public bool IsSelectable(CacheFinding f) =>
-        CanClean && f.Rule.Mode != RuleMode.ProtectedReport
+        CanClean && f.Rule.Mode != RuleMode.InfoOnly
         && (f.IsCleanable || HasBinContent(f))
         && (!f.Rule.RequiresAdmin || _setup.EmbeddedRules is not null);
 
     /// <summary>La sélection de départ : seules les règles sans risque, sans élévation, sans processus en cours et nettoyables.</summary>
     public static bool IsDefaultSelected(CacheFinding f) =>
-        f.Rule.Mode is RuleMode.UserInitiated or RuleMode.AlwaysAvailable
+        f.Rule.Mode is RuleMode.Contents or RuleMode.Folder
         && f.Rule.Risk == RiskLevel.Safe
         && !f.Rule.RequiresAdmin
         && f.RunningProcesses.Count == 0
@@ -455,7 +457,7 @@ public sealed class CleaningSession
             var generic = sel.UserPlan;
             // Plan previews run only their non-admin recycle plan. Otherwise the run has no steps
             // and ends with an empty outcome.
-            if (generic is not null && generic.Method == DeleteMethod.Recycle && !generic.RequiresAdmin)
+            if (generic is not null && generic.Method == DeleteMethod.RecycleBin && !generic.RequiresAdmin)
             {
                 steps.Add((CleanPartKind.Recycle, generic.TotalBytes, (ct, p) => RunPlanAsync(planSpec, generic, p, ct)));
             }
@@ -469,7 +471,7 @@ public sealed class CleaningSession
                 // The estimate adds the sizes of external-tool targets whose path is one of the
                 // chosen drives, compared without case.
                 var est = Saturating.Sum(preview.Findings
-                    .Where(f => f.Rule.Mode == RuleMode.ExternalTool)
+                    .Where(f => f.Rule.Mode == RuleMode.RecycleBin)
                     .SelectMany(f => f.Targets)
                     .Where(t => sel.RecycleBinDrives.Contains(t.Path, StringComparer.OrdinalIgnoreCase))
                     .Select(t => t.SizeOnDisk));
@@ -477,7 +479,7 @@ public sealed class CleaningSession
             }
 
             var recycle = sel.UserPlan;
-            if (recycle is not null && recycle.Method == DeleteMethod.Recycle)
+            if (recycle is not null && recycle.Method == DeleteMethod.RecycleBin)
             {
                 steps.Add((CleanPartKind.Recycle, recycle.TotalBytes, (ct, p) => RunCleanerAsync(CleanPartKind.Recycle, recycle, p, ct)));
             }
@@ -545,7 +547,7 @@ public sealed class CleaningSession
             var state = result.Error == "Élévation refusée"
                 ? PartState.Declined
                 : result.Error == "Résultat inconnu : le nettoyage en mode administrateur n'a pas renvoyé de rapport."
-                    ? PartState.ResultUnknown
+                    ? PartState.Unknown
                     : PartState.Failed;
             return new CleanPart(CleanPartKind.Admin, state, null, result.Error, admin.EstimatedBytes);
         }
@@ -673,17 +675,17 @@ public sealed class CleaningSession
         var running = _executing;
         if (running is null || running.IsCompleted)
         {
-            return DrainResult.Completed;
+            return DrainResult.Idle;
         }
 
         Cancel();
         if (await Task.WhenAny(running, Task.Delay(bound)) == running)
         {
-            return DrainResult.Completed;
+            return DrainResult.Idle;
         }
 
         // Past the bound, a pending elevated step is reported separately from a plain timeout.
-        return CurrentPart.GetValueOrDefault() == CleanPartKind.Admin ? DrainResult.ElevatedPending : DrainResult.TimedOut;
+        return CurrentPart.GetValueOrDefault() == CleanPartKind.Admin ? DrainResult.AdminStillRunning : DrainResult.TimedOut;
     }
 
     public Task WhenIdleAsync() =>
@@ -1277,7 +1279,7 @@ public sealed class CleaningSession
         }
 
         var notes = LeftOutNotes(plan, spec);
-        var selection = new CacheSelection(plan, null, DeleteMethod.Recycle, null, Array.Empty<string>(), Array.Empty<CacheFinding>(), Array.Empty<string>(), plan.TotalBytes, Array.Empty<string>());
+        var selection = new CacheSelection(plan, null, DeleteMethod.RecycleBin, null, Array.Empty<string>(), Array.Empty<CacheFinding>(), Array.Empty<string>(), plan.TotalBytes, Array.Empty<string>());
         // The generation is recorded, but plan previews are judged by their spec (see IsCurrent).
         var preview = new CleanPreview(PreviewKind.Plan, selection, false, Generation, Array.Empty<CacheFinding>(), notes, null, spec);
         return OpenDialog(preview, shell);
@@ -1286,7 +1288,7 @@ public sealed class CleaningSession
     /// <summary>Construit le plan d'un signalement ; les éléments d'un même groupe partagent le premier refus de ce groupe.</summary>
     private static CleanPlan BuildPlan(PathGuard guard, PlanSpec spec, IEnumerable<CleanItem> items)
     {
-        var plan = CleanPlan.Create(guard, spec.Kind, spec.Title, items);
+        var plan = CleanPlan.Create(guard, spec.Kind, spec.Title, items, DeleteMethod.RecycleBin, false);
         // Maps each path to its group; if a path is listed twice, the first group wins.
         var groups = spec.Items.Where(i => i.Group is not null)
             .GroupBy(i => i.Path, StringComparer.OrdinalIgnoreCase)
@@ -1428,7 +1430,7 @@ public sealed class CleaningSession
         && r2.Paths.SequenceEqual(r.Paths, StringComparer.Ordinal);
 
     private static bool IsAdminCleaning(CacheFinding f) =>
-        f.Rule.RequiresAdmin && f.Rule.Mode is RuleMode.AlwaysAvailable or RuleMode.UserInitiated;
+        f.Rule.RequiresAdmin && f.Rule.Mode is RuleMode.Contents or RuleMode.Folder;
 
     private async Task<CleanPreview?> BuildAsync(PreviewKind kind, IReadOnlyList<CacheFinding> findings, bool permanent)
     {
@@ -1444,7 +1446,7 @@ public sealed class CleaningSession
         {
             // Non-empty protected-report findings are added to selection previews so their notes
             // are shown, even though nothing in them gets deleted.
-            chosen.AddRange(Findings.Where(f => f.Rule.Mode == RuleMode.ProtectedReport && !f.IsEmpty && !chosen.Contains(f)));
+            chosen.AddRange(Findings.Where(f => f.Rule.Mode == RuleMode.InfoOnly && !f.IsEmpty && !chosen.Contains(f)));
         }
 
         // Les règles d'administration qui ne sont pas identiques aux règles intégrées restent hors du plan.
@@ -1526,7 +1528,7 @@ public sealed class CleaningSession
         {
             // Skipped or unreadable paths that fall inside a deleted item become secondary notes.
             // Other kinds of notes always stay secondary.
-            if (note.Kind is SelectionNoteKind.Skipped or SelectionNoteKind.Unreadable)
+            if (note.Kind is SelectionNoteKind.LeftOut)
             {
                 var cover = CoveringItem(note.Path);
                 if (cover is not null)
@@ -1544,7 +1546,7 @@ public sealed class CleaningSession
             }
         }
 
-        foreach (var finding in chosen.Where(f => f.Rule.Mode != RuleMode.ProtectedReport))
+        foreach (var finding in chosen.Where(f => f.Rule.Mode != RuleMode.InfoOnly))
         {
             var name = finding.Rule.Name;
             var cited = finding.Notes
@@ -1585,7 +1587,7 @@ public sealed class CleaningSession
                         notes.Add(new PreviewNote($"{name} : {target.Path}, illisible, laissé en place."));
                     }
                 }
-                else if (target.AccessDenied && finding.Rule.Mode != RuleMode.ExternalTool)
+                else if (target.AccessDenied && finding.Rule.Mode != RuleMode.RecycleBin)
                 {
                     notes.Add(new PreviewNote($"{name} : {target.Path}, une partie ne peut pas être lue avec ton compte : elle sera laissée en place."));
                 }
@@ -1634,7 +1636,7 @@ public sealed class CleaningSession
         {
             var original = source.Selection;
             var confirmed = new List<CleanItem>();
-            if (original.UserPlan is { Method: DeleteMethod.Recycle } recycle)
+            if (original.UserPlan is { Method: DeleteMethod.RecycleBin } recycle)
             {
                 // Only recycle items that were not refused count as confirmed.
                 confirmed.AddRange(recycle.Items.Where(i => i.Refusal is null));

@@ -81,7 +81,7 @@ public sealed class MachineCleaningBootstrap : ICleaningBootstrap
             guard = PathGuard.ForCurrentUser();
             scanner = new CacheScanService(CacheScanner.ForCurrentMachine());
             runner = new ExecutorCleanRunner(
-                new CleanExecutor(guard, _journal, CleanExecutor.DefaultDeleters));
+                new CleanExecutor(guard, _journal, CleanExecutor.DefaultDeleters, CleanExecutor.DefaultFreeSpace));
         }
         catch (Exception)
         {

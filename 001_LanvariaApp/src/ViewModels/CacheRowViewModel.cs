@@ -7,7 +7,6 @@ using Lanvaria.App.Controls;
 using Lanvaria.App.Services;
 using Lanvaria.Core.Caches;
 using Lanvaria.Core.Common;
-using Lanvaria.Core.Processes;
 
 namespace Lanvaria.App.ViewModels;
 
@@ -78,7 +77,7 @@ public sealed partial class CacheRowViewModel : ObservableObject
         Risk = CleaningSession.EffectiveRisk(finding);
         Size = CleaningSession.Size(finding);
         // La corbeille est vide ou non selon son propre contenu, pas selon le parcours des dossiers.
-        var bin = rule.Mode == RuleMode.DeleteContents;
+        var bin = rule.Mode == RuleMode.RecycleBin;
         IsEmpty = bin ? !CleaningSession.HasBinContent(finding) : finding.IsEmpty;
 
         Targets = finding.Targets.Select(t =>
@@ -129,11 +128,11 @@ public sealed partial class CacheRowViewModel : ObservableObject
     public string SizeText => IsEmpty ? "-" : ByteFormat.Format(Size);
 
     /// <summary>Information d'état : pas de case, pas de nettoyage.</summary>
-    public bool IsInfoOnly => Rule.Mode == RuleMode.InformationOnly;
+    public bool IsInfoOnly => Rule.Mode == RuleMode.InfoOnly;
     /// <summary>Seule ligne dont le contenu est vidé sans effacer le dossier, le parcours du noyau
     /// gardant la coquille (voir CacheFinding.Targets) : son bloc «Sera supprimé» le dit en clair, là
     /// où les autres en disent juste «dossier supprimé» dans la confirmation.</summary>
-    public bool IsRecycleBin => Rule.Mode == RuleMode.DeleteContents;
+    public bool IsRecycleBin => Rule.Mode == RuleMode.RecycleBin;
 
     /// <summary>
     /// Information-only rules never get a checkbox, so they can never be ticked for cleaning.

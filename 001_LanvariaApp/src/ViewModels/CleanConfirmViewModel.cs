@@ -256,7 +256,7 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
         var permanent = p.PermanentBytes;
         // A recycle plan counts even at 0 bytes. When both destinations apply, the label falls
         // back to the selection's total.
-        bool hasRecycle = recycled > 0 || p.Selection.UserPlan is { Method: DeleteMethod.Recycle }
+        bool hasRecycle = recycled > 0 || p.Selection.UserPlan is { Method: DeleteMethod.RecycleBin }
             || p.Selection.UserPlanRecycleOnly is not null;
         bool hasPermanent = permanent > 0 || p.Selection.UserPlan is { Method: DeleteMethod.Permanent }
             || p.Selection.AdminRequest is not null || p.Selection.RecycleBinDrives.Count > 0;
@@ -345,7 +345,7 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
         long recycledTotal = 0;
         // Only the user plan gets the plan metadata, which lets archive parts collapse into one
         // row. The recycle-only plan is listed item by item.
-        if (sel.UserPlan is { Method: DeleteMethod.Recycle } plan)
+        if (sel.UserPlan is { Method: DeleteMethod.RecycleBin } plan)
             AddPlan(plan, recyclable, ref recycledTotal, Preview.Plan);
         if (sel.UserPlanRecycleOnly is { } small)
             AddPlan(small, recyclable, ref recycledTotal);
@@ -354,7 +354,7 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
             var groupTitle = Preview.Plan?.RecycleTitle ?? "Envoyés à la corbeille";
             var groupWhy = Preview.Plan?.RecycleExplanation
                 ?? "Récupérable depuis la corbeille tant que tu ne la vides pas. L'espace n'est libéré qu'une fois la corbeille vidée.";
-            Groups.Add(new ConfirmGroupViewModel(ConfirmGroupKind.Recycled, groupTitle, groupWhy, recyclable,
+            Groups.Add(new ConfirmGroupViewModel(ConfirmGroupKind.Do, groupTitle, groupWhy, recyclable,
                 recycledTotal, null, Preview.Plan is not null, Preview.Plan?.ItemNoun, sel.UserPlan?.Items.Count(i => i.Refusal is null), SetSuffix(Preview)));
         }
 
@@ -364,7 +364,7 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
             var rows = new List<ConfirmRow>();
             long total = 0;
             AddPlan(permanentPlan, rows, ref total);
-            if (rows.Count > 0) Groups.Add(new ConfirmGroupViewModel(ConfirmGroupKind.Permanent, "Supprimés définitivement",
+            if (rows.Count > 0) Groups.Add(new ConfirmGroupViewModel(ConfirmGroupKind.Do, "Supprimés définitivement",
                 "Sans passer par la corbeille : ces fichiers ne pourront pas être récupérés.",
                 rows, total, null));
         }
@@ -375,15 +375,15 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
         if (sel.AdminRequest is { } admin && admin.Items is { Count: > 0 } adminSpec)
         {
             var rows = adminSpec.Select(i => new ConfirmRow(i.Path, ByteFormat.Format(i.SizeOnDisk),
-                null, null, Shield: true)).ToList();
+                null, null, IsPath: true)).ToList();
             var affected = new List<string>();
             if (admin.RequiresExplicitPermanentRuleIds.Count > 0)
                 affected.Add("Inclus parce que tu as coché « Supprimer définitivement » : "
                     + string.Join(", ", admin.RequiresExplicitPermanentRuleIds.Select(id => findings.FirstOrDefault(f => f.Rule.Id == id)?.Rule.Name ?? id)) + ".");
             var adminNote = _installRemark is null ? null : new[] { _installRemark };
-            Groups.Add(new ConfirmGroupViewModel(ConfirmGroupKind.AdminCleanup, "Nettoyés en mode administrateur, suppression définitive",
+            Groups.Add(new ConfirmGroupViewModel(ConfirmGroupKind.Do, "Nettoyés en mode administrateur, suppression définitive",
                 "Windows te demandera une confirmation (contrôle de compte d'utilisateur), une seule fois. Ces éléments sont supprimés définitivement, sans passer par la corbeille. Lanvaria recalcule ces chemins à partir de ses règles intégrées avant de supprimer.",
-                rows, admin.EstimatedBytes, affected, Remarks: adminNote));
+                rows, admin.EstimatedBytes, affected, warnings: adminNote));
         }
 
         // "Corbeille vidée": recycle bins, by drive.
@@ -426,7 +426,7 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
                     hiddenRows, 0, null)
                 : new ConfirmGroupViewModel(ConfirmGroupKind.LeftOut, "Laissés de côté",
                     "Rien de ceci ne sera touché : chaque ligne dit pourquoi.", hiddenRows, 0, null,
-                    ItemNoun: Preview.Plan.ItemNoun));
+                    itemNoun: Preview.Plan.ItemNoun));
         }
 
         if (Preview.Remarks.Count > 0)
@@ -491,7 +491,7 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
                     var secondary = string.Join(" · ", new[] { countNote, meta.Secondary }
                         .Where(s => !string.IsNullOrEmpty(s)));
                     rows.Add(new ConfirmRow(group, ByteFormat.Format(groupBytes),
-                        secondary.Length == 0 ? null : secondary, null, Shield: true, Warnings: meta.Warnings));
+                        secondary.Length == 0 ? null : secondary, null, IsPath: true, RowWarnings: meta.Warnings));
                 }
                 continue;
             }
@@ -500,7 +500,7 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
                 // An item without plan metadata shows its own path. "contenu du dossier" marks an
                 // item that removes only the folder's contents.
                 rows.Add(new ConfirmRow(item.Path, ByteFormat.Format(item.SizeOnDisk),
-                    item.ContentsOnly ? "contenu du dossier" : null, null, Shield: true));
+                    item.ContentsOnly ? "contenu du dossier" : null, null, IsPath: true));
             }
             else
             {
@@ -508,7 +508,7 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
                 // warnings; a partial item's size is a lower bound.
                 rows.Add(new ConfirmRow(item.Path,
                     (meta.IsPartial ? "au moins " : "") + ByteFormat.Format(item.SizeOnDisk),
-                    meta.Secondary, null, Shield: true, Warnings: meta.Warnings));
+                    meta.Secondary, null, IsPath: true, RowWarnings: meta.Warnings));
                 total = Saturating.Add(total, item.SizeOnDisk);
             }
         }

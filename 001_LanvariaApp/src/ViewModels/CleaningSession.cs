@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Lanvaria.Core.Cleaning;
-using Lanvaria.Core.Safety;
+using Lanvaria.App.Services;
 using System.IO;
 
 namespace Lanvaria.App.ViewModels;
@@ -20,6 +20,7 @@ internal sealed record PlanSpec(
     public bool Files { get; init; }
     public Func<string, string>? BeforeItem { get; init; }
     public string RecycleExplanation { get; init; }
+    public string? RecycleTitle { get; init; }
 }
 
 /// <summary>

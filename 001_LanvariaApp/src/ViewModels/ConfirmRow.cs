@@ -10,7 +10,7 @@ public sealed record ConfirmRow(
     string? SizeText,
     string? Secondary,
     string? Command,
-    bool IsPath,
+    bool IsPath = false,
     IReadOnlyList<string>? RowWarnings = null)
 {
     public IReadOnlyList<string> Warnings => RowWarnings ?? [];

@@ -7,8 +7,6 @@ using CommunityToolkit.Mvvm.Input;
 using Lanvaria.App.Services;
 using Lanvaria.Core.Cleaning;
 using Lanvaria.Core.Common;
-using Lanvaria.Core.Remarks;
-using Lanvaria.Core.Reporting;
 
 namespace Lanvaria.App.ViewModels;
 

@@ -797,7 +797,7 @@ public sealed partial class DuplicatesViewModel : ScanAwareViewModel
                 ? new List<FileEntry>()
                 : await Task.Run(() => InstallerFinder.Find(downloads, days, now).ToList());
 
-            var rows = await Task.Run(() => found.Select(f => new InstallerRowViewModel(this, f, now, _cleaning.ProtectionReason(f.FullPath, isInstaller: true))).ToList());
+            var rows = await Task.Run(() => found.Select(f => new InstallerRowViewModel(this, f, now, _cleaning.ProtectionReason(f.FullPath, oldInstaller: true))).ToList());
 
             _installerToken = _cleaning.CompleteInstallerSearch(found);
             _installers = rows;
@@ -1075,7 +1075,7 @@ public sealed partial class DuplicatesViewModel : ScanAwareViewModel
     /// <summary>
     /// Only successful sends to the Recycle Bin are counted, not successes by other methods.
     /// </summary>
-    public int OutcomeSentCount => Outcome is null ? 0 : Entries(Outcome).Count(static e => e.Success && e.Method == DeleteMethod.Recycle);
+    public int OutcomeSentCount => Outcome is null ? 0 : Entries(Outcome).Count(static e => e.Success && e.Method == DeleteMethod.RecycleBin);
 
     public string OutcomeTitle => Outcome is null ? "" : OutcomeSentCount == 0 ? "Rien n'a été envoyé à la corbeille" : !HasFailures && Outcome.LockedBytes <= 0 && !Outcome.Cancelled ? "Suppression terminée" : "Suppression terminée, avec des points à voir";
 
@@ -1098,7 +1098,7 @@ public sealed partial class DuplicatesViewModel : ScanAwareViewModel
             {
                 // Recycle Bin failures get one fixed explanation and are flagged, while other
                 // failures show their own error text.
-                var recycleOnly = e.Failure is CleanFailure.NoRecycleBin or CleanFailure.RecycleNotSupported or CleanFailure.RecycleFailed;
+                var recycleOnly = e.Failure is CleanFailure.RecycleBinUnavailable or CleanFailure.TooLargeForRecycleBin or CleanFailure.RecycleBinRefused;
                 return new LeftoverFailureRow(e.Path, ByteFormat.Format(e.Size), recycleOnly ? RecycleOnlyReason : e.Error ?? "Échec : laissé en place.", recycleOnly);
             })
             .ToList();

@@ -10,7 +10,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.DependencyInjection;
 using Lanvaria.Core.Games;
-using Lanvaria.Core.Safety;
 using Lanvaria.Core.Tools;
 
 namespace Lanvaria.App.ViewModels;
