@@ -410,7 +410,7 @@ public partial class App : Application
             sp.GetRequiredService<IRecycleBinEmptier>(),
             sp.GetRequiredService<IProcessCloser>(),
             sp.GetRequiredService<IUiDispatcher>(),
-            leftoverDeletionCheck: leftoverCheck)
+            leftoverCheck: leftoverCheck)
         {
             DownloadsFolder = filesDemo?.Downloads ?? RealDownloads(),
             InstallerMaxAgeDays = () => sp.GetRequiredService<SettingsRepository>().InstallerMaxAgeDays,
