@@ -141,10 +141,10 @@ public sealed partial class CloseGuardViewModel : ObservableObject
 
             // Idle means the drain finished within the bound; otherwise the session is awaited
             // until idle, with no bound.
-            if (outcome != DrainResult.Completed)
+            if (outcome != DrainResult.Idle)
             {
-                Message = outcome == DrainResult.ElevatedPending ? AdminFinishing : StepFinishing;
-                CanQuitAnyway = outcome == DrainResult.ElevatedPending;
+                Message = outcome == DrainResult.AdminStillRunning ? AdminFinishing : StepFinishing;
+                CanQuitAnyway = outcome == DrainResult.AdminStillRunning;
                 await _session.WhenIdleAsync();
             }
 
