@@ -42,7 +42,19 @@ public sealed class InMemoryRegistry : IRegistryReader, IRegistryWriter
         }
     }
 
-    public IReadOnlyList<string> SubKeyNames(Hive h, string key) => Array.Empty<string>();
+    public IReadOnlyList<string> SubKeyNames(Hive h, string key)
+    {
+        lock (_gate)
+        {
+            // The immediate children of the key among the stored keys, each named once.
+            var prefix = key.TrimEnd('\\') + @"\";
+            return _keys.Keys
+                .Where(k => k.Hive == h && k.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                .Select(k => k.Key[prefix.Length..].Split('\\')[0])
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
+        }
+    }
 
     public object? GetValue(Hive h, string key, string name)
     {
