@@ -49,10 +49,11 @@ public sealed class TempTree : IDisposable
         var folder = slash < 0 ? Root : Dir(relative[..slash]);
         var name = relative[(slash + 1)..];
         var full = folder + '\\' + name;
+        var written = lastWriteUtc ?? DateTime.UtcNow;
         foreach (var path in Path.DirectorySeparatorChar == '\\' ? [full] : new[] { Path.Combine(folder, name), full })
         {
             System.IO.File.WriteAllBytes(path, data);
-            System.IO.File.SetLastWriteTimeUtc(path, lastWriteUtc ?? DateTime.UtcNow);
+            System.IO.File.SetLastWriteTimeUtc(path, written);
         }
         return full;
     }
