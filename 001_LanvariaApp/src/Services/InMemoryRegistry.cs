@@ -42,7 +42,19 @@ public sealed class InMemoryRegistry : IRegistryReader, IRegistryWriter
         }
     }
 
-    public IReadOnlyList<string> SubKeyNames(Hive h, string key) => Array.Empty<string>();
+    /// <summary>Les sous-clés immédiates qui portent une valeur, elles ou une clé en dessous.</summary>
+    public IReadOnlyList<string> SubKeyNames(Hive h, string key)
+    {
+        var prefix = key.TrimEnd('\\') + @"\";
+        lock (_gate)
+        {
+            return _keys.Keys
+                .Where(k => k.Hive == h && k.Key.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                .Select(k => k.Key[prefix.Length..].Split('\\')[0])
+                .Distinct(StringComparer.OrdinalIgnoreCase)
+                .ToList();
+        }
+    }
 
     public object? GetValue(Hive h, string key, string name)
     {

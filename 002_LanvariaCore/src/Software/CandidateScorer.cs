@@ -13,7 +13,7 @@ public static class CandidateScorer
 {
     /// <summary>Added to every candidate scored while the installed list was incomplete.</summary>
     public const string IncompleteListWarning =
-        "La liste des logiciels installés n'a pas pu être lue en entier : ce dossier appartient peut-être à un logiciel qui a été manqué.";
+        "La liste des programmes installés n'a pas pu être lue en entier : résultat moins fiable.";
 
     public static OrphanCandidate Score(FolderInfo folder, OrphanRules rules, bool snapshotComplete, DateTime nowUtc)
     {
