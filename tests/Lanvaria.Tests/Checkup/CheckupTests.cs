@@ -39,7 +39,7 @@ public class CheckupTests
         var service = new CheckupService(registry, wmi, smi, new Updates("KB5044284", "NVIDIA - Display"),
             new CheckupOptions { FileExists = p => p.EndsWith("nvidia-smi.exe", StringComparison.OrdinalIgnoreCase) });
         var starter = new RecordingStarter();
-        var shell = new RecordingShell();
+        var shell = new ShellLog();
         var vm = new CheckupViewModel(new ServiceRunner(service), new SystemToolLauncher(starter), shell, new SerialDispatcher());
 
         await vm.PageShownAsync();
@@ -74,7 +74,7 @@ public class CheckupTests
         Assert.Equal(4, vm.AttentionCount);
 
         cards["game-mode"].CopyCommand.Execute(null);
-        Assert.Equal("Mode Jeu de Windows\r\nÉtat : Conseil, Désactivé\r\nComment corriger : Paramètres → Jeux → Mode Jeu → active le Mode Jeu.", shell.Copied);
+        Assert.Equal(["Mode Jeu de Windows\r\nÉtat : Conseil, Désactivé\r\nComment corriger : Paramètres → Jeux → Mode Jeu → active le Mode Jeu."], shell.Copied);
         cards["power-plan"].OpenSettingsCommand.Execute(null);
         var opened = Assert.Single(starter.Started);
         Assert.Equal(("ms-settings:powersleep", true), (opened.FileName, opened.UseShellExecute));
@@ -213,12 +213,5 @@ public class CheckupTests
         public List<ProcessStartInfo> Started { get; } = [];
         public void Start(ProcessStartInfo info) => Started.Add(info);
         public bool FileExists(string path) => true;
-    }
-
-    private sealed class RecordingShell : IShellActions
-    {
-        public string? Copied { get; private set; }
-        public void OpenInExplorer(string path) { }
-        public void CopyPath(string path) => Copied = path;
     }
 }

@@ -32,7 +32,7 @@ internal sealed class FileTabsHarness : IDisposable
         db.Migrate();
         var journal = new JournalRepository(db);
         Settings = new SettingsRepository(db);
-        Scans = new ScanSession(new CoordinatorScanRunner(), new TreeDrive(Tree.Root), new ScanRepository(db),
+        Scans = new ScanSession(new CoordinatorScanRunner(), new TreeDrives(Tree.Root), new ScanRepository(db),
             Settings, new HistoryStatus(), ui);
         Cleaning = new CleaningSession(new MachineCleaningBootstrap(journal, null),
             new LauncherElevatedCleanRunner(new ElevationLauncher(journal)),
@@ -61,12 +61,6 @@ internal sealed class FileTabsHarness : IDisposable
     {
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Tree.Dispose();
-    }
-
-    private sealed class TreeDrive(string root) : IDriveProvider
-    {
-        public Task<IReadOnlyList<DriveCard>> GetFixedDrivesAsync() =>
-            Task.FromResult<IReadOnlyList<DriveCard>>([new DriveCard(root, "test", "SSD", 0, 0, "", false)]);
     }
 
     private sealed class Games(string[] folders) : IGameLibraryService

@@ -4,15 +4,6 @@ using Lanvaria.Core.Cleaning;
 
 namespace Lanvaria.Tests.History;
 
-/// <summary>Records what the pages ask the Explorer to open.</summary>
-internal sealed class ShellLog : IShellActions
-{
-    public List<string> Opened { get; } = [];
-    public void OpenInExplorer(string path) => Opened.Add(path);
-    public void CopyPath(string path) => Opened.Add(path);
-    public void OpenFolder(string path) => Opened.Add(path);
-}
-
 /// <summary>The save dialog, answered with a fixed path.</summary>
 internal sealed class SaveAs(string path) : ISaveFileService
 {

@@ -28,21 +28,3 @@ internal sealed class ScanBench : IDisposable
 
     public void Dispose() => Tree.Dispose();
 }
-
-/// <summary>Each root in <see cref="Roots"/> stands as one fixed drive.</summary>
-internal sealed class TreeDrives : IDriveProvider
-{
-    public List<string> Roots { get; } = [];
-
-    public Task<IReadOnlyList<DriveCard>> GetFixedDrivesAsync() => Task.FromResult<IReadOnlyList<DriveCard>>(
-        Roots.Select(r => new DriveCard(r, null, "SSD", 0, 0, "", false)).ToList());
-}
-
-/// <summary>Records what the pages ask of the shell.</summary>
-internal sealed class ShellLog : IShellActions
-{
-    public List<string> Opened { get; } = [];
-    public List<string> Copied { get; } = [];
-    public void OpenInExplorer(string path) => Opened.Add(path);
-    public void CopyPath(string path) => Copied.Add(path);
-}

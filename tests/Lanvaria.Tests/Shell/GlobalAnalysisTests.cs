@@ -9,12 +9,6 @@ namespace Lanvaria.Tests.Shell;
 
 public class GlobalAnalysisTests
 {
-    private sealed class OneDrive(string root) : IDriveProvider
-    {
-        public Task<IReadOnlyList<DriveCard>> GetFixedDrivesAsync() =>
-            Task.FromResult<IReadOnlyList<DriveCard>>([new DriveCard(root, "Données", "SSD", 100_000_000, 50_000_000, "OK", true)]);
-    }
-
     /// <summary>Launchers that cannot be read.</summary>
     private sealed class UnreadableLibrary : IGameLibraryService
     {
@@ -34,7 +28,7 @@ public class GlobalAnalysisTests
         var ui = new InlineDispatcher();
         var status = new HistoryStatus();
         var shell = new ShellLog();
-        var scans = new ScanSession(new CoordinatorScanRunner(), new OneDrive(tree.Root), new ScanRepository(db),
+        var scans = new ScanSession(new CoordinatorScanRunner(), new TreeDrives(tree.Root), new ScanRepository(db),
             new SettingsRepository(db), status, ui);
         var vms = new VmsViewModel(scans, shell, ui);
         var demo = new StartupDemo();
