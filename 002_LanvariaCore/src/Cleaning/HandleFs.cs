@@ -107,7 +107,7 @@ internal static class HandleFs
         long* si = stackalloc long[3];
         if (!NativeMethods.GetFileInformationByHandleEx(h, FileStandardInfoClass, si, sizeof(long) * 3))
             throw Error(Marshal.GetLastPInvokeError());
-        long endOfFile = si[0], allocation = si[1];
+        long allocation = si[0], endOfFile = si[1]; // FILE_STANDARD_INFO: AllocationSize, then EndOfFile
         var anomaly = FileAttributes.SparseFile | FileAttributes.ReparsePoint |
             FileAttributes.Compressed | FileAttributes.Offline;
         // With an anomaly flag both fields are compared, e.g. 1048576 and 65536 counts 65536;
