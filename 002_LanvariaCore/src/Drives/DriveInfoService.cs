@@ -1,5 +1,6 @@
 using System.Globalization;
 using Lanvaria.Core.Common;
+using Lanvaria.Core.Checkup;
 
 namespace Lanvaria.Core.Drives;
 
@@ -64,7 +65,7 @@ public sealed class DriveInfoService
             foreach (var row in _wmi.Query(StorageScope, "SELECT DeviceId, MediaType, HealthStatus FROM MSFT_PhysicalDisk"))
             {
                 if (Convert.ToString(row.GetValueOrDefault("DeviceId"), CultureInfo.InvariantCulture) is { Length: > 0 } deviceId)
-                    physical[deviceId] = (ToInt(row.GetValueOrDefault("MediaType")), ToInt(row.GetValueOrDefault("HealthStatus")));
+                    physical[deviceId] = (SystemChecks.ToInt(row.GetValueOrDefault("MediaType")), SystemChecks.ToInt(row.GetValueOrDefault("HealthStatus")));
             }
 
             foreach (var row in _wmi.Query(StorageScope, "SELECT DriveLetter, DiskNumber FROM MSFT_Partition"))
@@ -105,12 +106,6 @@ public sealed class DriveInfoService
         2 => FailingLabel,
         _ => null,
     };
-
-    private static int? ToInt(object? value)
-    {
-        try { return value is null ? null : Convert.ToInt32(value, CultureInfo.InvariantCulture); }
-        catch (Exception ex) when (ex is FormatException or InvalidCastException or OverflowException) { return null; }
-    }
 
     private static long ToLong(object? value)
     {
