@@ -501,6 +501,7 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
                 // item that removes only the folder's contents.
                 rows.Add(new ConfirmRow(item.Path, ByteFormat.Format(item.SizeOnDisk),
                     item.ContentsOnly ? "contenu du dossier" : null, null, IsPath: true));
+                total = Saturating.Add(total, item.SizeOnDisk);
             }
             else
             {

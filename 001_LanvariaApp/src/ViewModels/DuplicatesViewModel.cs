@@ -1150,6 +1150,7 @@ public sealed partial class DuplicatesViewModel : ScanAwareViewModel
         // Only the change from not scanning to scanning counts as a start. Later events during the
         // same scan are matched by the reference check instead.
         var started = _source.IsScanning && !_scanWasRunning;
+        var ended = !_source.IsScanning && _scanWasRunning;
         _scanWasRunning = _source.IsScanning;
 
         // Scanning has just started, or the results list was replaced (compared by reference).
@@ -1179,6 +1180,9 @@ public sealed partial class DuplicatesViewModel : ScanAwareViewModel
             if (!_source.IsScanning)
                 TabComputation = EnsureTabComputedAsync();
         }
+        // The scan has ended on the results it already handed on while finishing.
+        else if (ended)
+            TabComputation = EnsureTabComputedAsync();
 
         NotifyLists();
     }

@@ -228,6 +228,12 @@ public sealed class DiskScanner
                     continue;
                 }
 
+                // An excluded file is not counted either.
+                if (excluded.Count > 0 && excluded.Contains(Normalize(prefix + e.Name)))
+                {
+                    continue;
+                }
+
                 var isReparsePoint = (e.Attributes & FileAttributes.ReparsePoint) != 0;
 
                 // Fichier point de reparse : compte pour une taille nulle.

@@ -1,4 +1,5 @@
 using Lanvaria.App.Services;
+using Lanvaria.App.ViewModels;
 using Lanvaria.Core.Caches;
 using Lanvaria.Core.Cleaning;
 using Lanvaria.Core.Common;
@@ -30,6 +31,23 @@ public class CacheSelectionTests
     {
         var finding = Finding(Rule("r", mode, risk, admin), @"C:\Users\u\AppData\Local\R\Cache", size, running ? ["steam"] : []);
         Assert.Equal(expected, CleaningSession.IsDefaultSelected(finding));
+    }
+
+    /// <summary>A cache clean carries no plan metadata: each group of its confirmation still totals its rows.</summary>
+    [Fact]
+    public void Confirmation_of_a_cache_clean_totals_each_group()
+    {
+        static CleanPlan Plan(DeleteMethod method, string path, long size) =>
+            new("caches", "Nettoyage des caches", [new CleanItem(path, true, size, true)], method, false, []);
+        var selection = new CacheSelection(Plan(DeleteMethod.Permanent, @"C:\Users\u\AppData\Local\A\Cache", 12_288),
+            Plan(DeleteMethod.RecycleBin, @"C:\Users\u\AppData\Local\B\Cache", 1_500), DeleteMethod.Permanent, null!, [], [], [], 13_788, []);
+        var link = new DialogLink(_ => throw new InvalidOperationException(), () => default, () => { });
+
+        var dialog = new CleanConfirmViewModel(new CleanPreview(PreviewKind.Selection, selection, true, 1, [], []),
+            link, new ShellLog(), _ => Task.FromResult(false));
+
+        Assert.Equal([("Envoyés à la corbeille", 1_500L), ("Supprimés définitivement", 12_288L)],
+            dialog.Groups.Select(g => (g.Title, g.Subtotal ?? -1)));
     }
 
     [WindowsFact]

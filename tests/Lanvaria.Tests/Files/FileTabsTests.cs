@@ -96,4 +96,19 @@ public class FileTabsTests
         Assert.Null(check.Refusal(row.Path));
         Assert.Equal(InstallerDeletionCheck.NotFromSearch, check.Refusal(h.Tree.PathOf("Downloads/recent.msi")));
     }
+
+    [Fact]
+    public async Task Tab_shown_during_a_scan_is_computed_when_the_scan_ends()
+    {
+        using var h = new FileTabsHarness();
+        h.Tree.File("Downloads/ancien-setup.exe", 5_000, DateTime.UtcNow.AddDays(-90));
+        await h.Vm.InitializeAsync();
+        h.Vm.SelectedTabIndex = (int)FileTab.Installers;
+        await h.Vm.TabComputation;
+
+        await h.Scans.StartAsync(); // « Analyser » with the tab shown
+        await h.Vm.TabComputation;
+
+        Assert.Equal("ancien-setup.exe", Assert.Single(h.Vm.InstallerRows).Name);
+    }
 }

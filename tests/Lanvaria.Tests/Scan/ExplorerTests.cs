@@ -63,9 +63,11 @@ public class ExplorerTests
 
         await vm.AddExclusionCommand.ExecuteAsync(t.PathOf("docs"));
         Assert.Equal(ExplorerViewModel.ExclusionAdded, vm.Info);
+        await vm.AddExclusionCommand.ExecuteAsync(clip); // a file of the top 50
         await bench.Session.StartAsync();
-        Assert.Equal(5_000_010, vm.SelectedResult!.Tree.LogicalSize);
+        Assert.Equal(3_000_010, vm.SelectedResult!.Tree.LogicalSize);
         Assert.DoesNotContain(vm.Rows, r => r.Name == "docs");
+        Assert.DoesNotContain(clip, vm.Top50.Select(f => f.FullPath));
     }
 
     [Fact]
