@@ -17,7 +17,7 @@ public partial class DashboardPage : Page, IPageShortcuts
         InitializeComponent();
         // Ctrl+R launches the analysis, as F5 does (see DashboardViewModel.StartFromShortcut).
         InputBindings.Add(new KeyBinding(new RelayCommand(_vm.StartFromShortcut), Key.R, ModifierKeys.Control));
-        // Runs on every Loaded, so each return to the page reads the drives again.
+        // Runs on every Loaded; the session keeps its first read of the drives until a scan ends.
         Loaded += async (_, _) => await _vm.InitializeAsync();
     }
 

@@ -15,6 +15,8 @@ public class ShippedRulesTests
         Assert.Equal(Enum.GetValues<RuleMode>().OrderBy(m => m), caches.Select(r => r.Mode).Distinct().OrderBy(m => m));
         Assert.Equal(Enum.GetValues<RiskLevel>().OrderBy(r => r), caches.Select(r => r.Risk).Distinct().OrderBy(r => r));
         Assert.Contains(caches, r => r.RequiresAdmin && r.Mode == RuleMode.Contents);
+        // An info-only rule shows with the size of what its official command frees.
+        Assert.All(caches.Where(r => r.Mode == RuleMode.InfoOnly), r => Assert.NotEmpty(r.Paths));
 
         Assert.NotEmpty(OrphanRulesLoader.LoadEmbedded().SystemFolders);
         Assert.NotEmpty(DependencyRulesLoader.LoadEmbedded().Tools);
