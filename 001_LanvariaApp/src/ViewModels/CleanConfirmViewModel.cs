@@ -467,12 +467,13 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
         var headed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var item in plan.Items.Where(i => i.Refusal is null))
         {
+            // Every accepted item counts in the group's total, whichever way its row is shown.
+            total = Saturating.Add(total, item.SizeOnDisk);
             var meta = request?.Items.FirstOrDefault(x => string.Equals(x.Path, item.Path, StringComparison.OrdinalIgnoreCase));
             if (meta?.Group is { } group)
             {
                 // One part of an archive group: the group's row stands for all its
                 // parts, which are not listed on their own.
-                total = Saturating.Add(total, item.SizeOnDisk);
                 if (headed.Add(group))
                 {
                     // The request cannot be null here, because meta was found in it. Only accepted
@@ -501,7 +502,6 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
                 // item that removes only the folder's contents.
                 rows.Add(new ConfirmRow(item.Path, ByteFormat.Format(item.SizeOnDisk),
                     item.ContentsOnly ? "contenu du dossier" : null, null, IsPath: true));
-                total = Saturating.Add(total, item.SizeOnDisk);
             }
             else
             {
@@ -510,7 +510,6 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
                 rows.Add(new ConfirmRow(item.Path,
                     (meta.IsPartial ? "au moins " : "") + ByteFormat.Format(item.SizeOnDisk),
                     meta.Secondary, null, IsPath: true, RowWarnings: meta.Warnings));
-                total = Saturating.Add(total, item.SizeOnDisk);
             }
         }
     }

@@ -198,15 +198,15 @@ public sealed class DiskScanner
                     ReportProgress(node.FullPath, ref state);
                 }
 
+                // An excluded folder or file is neither in the tree nor counted.
+                if (excluded.Count > 0 && excluded.Contains(Normalize(prefix + e.Name)))
+                {
+                    continue;
+                }
+
                 if (e.IsDirectory)
                 {
                     var childPath = prefix + e.Name;
-                    // An excluded folder is neither in the tree nor counted.
-                    if (excluded.Contains(Normalize(childPath)))
-                    {
-                        continue;
-                    }
-
                     // Reparse directories are added before the check, so they appear with zero
                     // sizes and no children.
                     var child = new DirNode(e.Name, childPath, node);
@@ -225,12 +225,6 @@ public sealed class DiskScanner
                     // The folder timestamp is used later only if no file is found beneath it. The
                     // stack is LIFO, so the last pushed child is explored first.
                     pending.Push((child, e.LastWriteUtc));
-                    continue;
-                }
-
-                // An excluded file is not counted either.
-                if (excluded.Count > 0 && excluded.Contains(Normalize(prefix + e.Name)))
-                {
                     continue;
                 }
 
