@@ -48,13 +48,15 @@ public sealed class PathTextBlock : Decorator
 
     protected override Size MeasureOverride(Size constraint)
     {
-        // Measured at infinite width so the desired width is the whole path's. The reported width
-        // is then capped by the constraint, and arrange trims to whatever width it gets.
+        // Measured at infinite width, with any width trimmed away by the last arrange added back,
+        // so the desired width is the whole path's. The reported width is then capped by the
+        // constraint, and arrange trims to whatever width it gets.
         _text.Measure(new Size(double.PositiveInfinity, constraint.Height));
         var desired = _text.DesiredSize;
+        var fullWidth = desired.Width + TextWidth(FullText ?? string.Empty) - TextWidth(_text.Text);
         return new Size(double.IsInfinity(constraint.Width)
-            ? desired.Width
-            : Math.Min(desired.Width, constraint.Width), desired.Height);
+            ? fullWidth
+            : Math.Min(fullWidth, constraint.Width), desired.Height);
     }
 
     protected override Size ArrangeOverride(Size arrangeSize)
@@ -103,10 +105,12 @@ public sealed class PathTextBlock : Decorator
     /// Measured with the inner TextBlock's font and the current DPI, so it agrees with what
     /// renders.
     /// </summary>
-    private bool Fits(string s, double width) =>
+    private bool Fits(string s, double width) => TextWidth(s) <= width;
+
+    private double TextWidth(string s) =>
         new FormattedText(s, CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
                 new Typeface(_text.FontFamily, _text.FontStyle, _text.FontWeight, _text.FontStretch),
                 _text.FontSize, _text.Foreground,
                 VisualTreeHelper.GetDpi(this).PixelsPerDip)
-            .WidthIncludingTrailingWhitespace <= width;
+            .WidthIncludingTrailingWhitespace;
 }
