@@ -9,7 +9,7 @@ using Lanvaria.Core.Common;
 namespace Lanvaria.App.Services
 {
     /// <summary>
-    /// Tout ce qui fait fonctionner le nettoyage (PLAN §7.7 M4) : règles chargées et garde des
+    /// Tout ce qui fait fonctionner le nettoyage : règles chargées et garde des
     /// chemins, avec leurs erreurs de chargement, service de scan et exécuteur.
     /// </summary>
     public sealed record CleaningSetup(

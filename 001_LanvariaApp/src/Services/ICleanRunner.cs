@@ -8,7 +8,7 @@ using Lanvaria.Core.Cleaning;
 namespace Lanvaria.App.Services
 {
     /// <summary>
-    /// Exécution des opérations de nettoyage (architecture §7.7). Avant suppression, la
+    /// Exécution des opérations de nettoyage. Avant suppression, la
     /// fonction <c>beforeItem</c> peut refuser des entrées.
     /// </summary>
     public interface ICleanRunner

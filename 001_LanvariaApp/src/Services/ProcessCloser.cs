@@ -8,8 +8,8 @@ using Lanvaria.Core.Cleaning;
 namespace Lanvaria.App.Services
 {
     /// <summary>
-    /// Fermeture douce d'une application par son nom de processus (spec v2 §4.6.6,
-    /// exemples 41-42) : <see cref="Process.CloseMainWindow"/> seulement, jamais
+    /// Fermeture douce d'une application par son nom de processus :
+    /// <see cref="Process.CloseMainWindow"/> seulement, jamais
     /// de kill — une application peut refuser et rester ouverte. Un nom refusé
     /// par <c>ProcessNames</c> n'est pas demandé.
     /// </summary>

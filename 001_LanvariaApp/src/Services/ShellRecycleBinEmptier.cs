@@ -6,7 +6,7 @@ using Lanvaria.Core.Cleaning;
 namespace Lanvaria.App.Services
 {
     /// <summary>
-    /// Vidage de la Corbeille des lecteurs indiqués (architecture §7.7).
+    /// Vidage de la Corbeille des lecteurs indiqués.
     /// </summary>
     public interface IRecycleBinEmptier
     {

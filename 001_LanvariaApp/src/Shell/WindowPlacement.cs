@@ -5,7 +5,7 @@ using System.Windows;
 namespace Lanvaria.App.Shell;
 
 /// <summary>
-/// Cadre de la fenêtre : emplacement, taille et état maximisé (spec v2 §4.3.3, §10.8).
+/// Cadre de la fenêtre : emplacement, taille et état maximisé.
 /// </summary>
 /// <remarks>
 /// Fichier de préférences, pas une base : JSON dans <c>%LOCALAPPDATA%\Lanvaria</c>. Un cadre
@@ -23,7 +23,7 @@ public sealed record WindowPlacement(double Left, double Top, double Width, doub
     /// <summary>
     /// Le cadre enregistré, recalé dans le rectangle englobant des écrans présents : assez grand
     /// pour porter la taille minimale, entièrement dans le rectangle, maximisé ou non. Un écran
-    /// débranché rapproche le cadre plutôt que de le perdre hors écran (spec v2 §10.8).
+    /// débranché rapproche le cadre plutôt que de le perdre hors écran.
     /// </summary>
     public static WindowPlacement? Fit(WindowPlacement? saved, Rect virtualScreen, Size minSize)
     {

@@ -3,7 +3,7 @@ using System.Windows.Media;
 namespace Lanvaria.App.Theme;
 
 /// <summary>
-/// Contraste de l'accent (spec v2 §4.5.1) : rapport de contraste WCAG 2 entre deux couleurs
+/// Contraste de l'accent : rapport de contraste WCAG 2 entre deux couleurs
 /// opaques, accent relevé jusqu'à un seuil sur un fond, et texte lisible sur l'accent.
 /// </summary>
 public static class AccentAdjuster

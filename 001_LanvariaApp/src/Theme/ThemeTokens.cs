@@ -5,7 +5,7 @@ using System.Windows.Media;
 namespace Lanvaria.App.Theme;
 
 /// <summary>
-/// Chargement, remplacement et contrôle des jetons de couleur (spec v2 §4.3.1).
+/// Chargement, remplacement et contrôle des jetons de couleur.
 /// Seules les valeurs portées par <c>Tokens.Dark.xaml</c> / <c>Tokens.Light.xaml</c> sont
 /// remplacées ; les clés sémantiques (<c>Bg.*</c>, <c>Label.*</c>, <c>Accent.*</c>) restent les mêmes.
 /// </summary>
@@ -21,7 +21,7 @@ public static class ThemeTokens
 
     /// <summary>
     /// Seuil de contraste de l'accent sur les fonds <c>Bg.Content</c> et <c>Bg.Window</c> ;
-    /// l'accent est relevé jusqu'à ce seuil (spec v2 §4.5.1).
+    /// l'accent est relevé jusqu'à ce seuil.
     /// </summary>
     public const double AccentMinRatio = 3.0;
 
@@ -76,7 +76,7 @@ public static class ThemeTokens
         }
         else
         {
-            // Accent système, ou bleu système à défaut (spec v2 §4.2).
+            // Accent système, ou bleu système à défaut.
             Color accent = systemAccent.A == 0
                 ? (Color)resources["System.Blue.Color"] : systemAccent;
             // L'accent est relevé jusqu'au seuil sur les deux fonds qui accueillent des

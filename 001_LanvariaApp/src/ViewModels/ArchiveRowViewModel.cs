@@ -4,7 +4,7 @@ using Lanvaria.Core.Files;
 
 namespace Lanvaria.App.ViewModels;
 
-/// <summary>Une ligne de l'onglet « Archives et volumes » (§3.3.3).</summary>
+/// <summary>Une ligne de l'onglet « Archives et volumes ».</summary>
 public sealed class ArchiveRowViewModel : FileRowViewModel
 {
     public ArchiveRowViewModel(DuplicatesViewModel owner, ArchiveFinding finding, string? protection) : base(owner, finding.ArchivePath, finding.Size, protection)

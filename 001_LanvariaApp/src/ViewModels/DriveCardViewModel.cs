@@ -8,7 +8,7 @@ namespace Lanvaria.App.ViewModels;
 
 /// <summary>
 /// Carte d'un disque : compteurs, barre proportionnelle au remplissage, état de santé, boutons
-/// d'état (méthode.md §3.3.1, règle 57). La barre montre la place OCCUPÉE (règle 58).
+/// d'état. La barre montre la place OCCUPÉE.
 /// </summary>
 public sealed partial class DriveCardViewModel : ObservableObject
 {
@@ -33,7 +33,7 @@ public sealed partial class DriveCardViewModel : ObservableObject
     public string Title => DriveStatus.Title(Drive);
     public string Kind => DriveStatus.Kind(Drive);
 
-    /// <summary>Le texte brut de l'état (règle 55) ; « inconnue » quand la santé n'a pas pu être lue.</summary>
+    /// <summary>Le texte brut de l'état ; « inconnue » quand la santé n'a pas pu être lue.</summary>
     public string HealthText => HealthState == HealthState.Unknown ? "Santé inconnue" : Drive.Health;
 
     /// <summary>L'état catégorisé, depuis le détail (pas reconstruit depuis le libellé).</summary>
@@ -46,11 +46,11 @@ public sealed partial class DriveCardViewModel : ObservableObject
     public string FreeText => ByteFormat.Format(Drive.Free);
     public string TotalText => ByteFormat.Format(Drive.Total);
 
-    /// <summary>La barre : la place occupée au premier plan, la libre en fond (règle 58).</summary>
+    /// <summary>La barre : la place occupée au premier plan, la libre en fond.</summary>
     public GridLength UsedStar { get; }
     public GridLength FreeStar { get; }
 
-    // ---------------- Analyse d'un dossier choisi (§3.3.8) ----------------
+    // ---------------- Analyse d'un dossier choisi ----------------
 
     /// <summary>Place liée à ce qu'on analyse, avec l'écart par rapport au dossier déjà analysé.</summary>
     [ObservableProperty]

@@ -3,7 +3,7 @@ using Lanvaria.Core.Drives;
 namespace Lanvaria.App.ViewModels;
 
 /// <summary>
-/// Libellé et état de santé réunis d'un disque (méthode.md §4.1.3).
+/// Libellé et état de santé réunis d'un disque.
 /// </summary>
 public static class DriveStatus
 {

@@ -41,7 +41,7 @@ public sealed partial class DuplicateGroupViewModel : ObservableObject
     public string HeaderText => Fr.Count(Count) + " × " + ByteFormat.Format(Size);
     public string WastedText => ByteFormat.Format(Wasted) + " récupérables";
 
-    /// <summary>L'état se dit aussi dans l'en-tête, pas seulement dans la flèche (« un état ne se passe pas de la couleur », règle 79).</summary>
+    /// <summary>L'état se dit aussi dans l'en-tête, pas seulement dans la flèche.</summary>
     public string HeaderName => Title + ", " + HeaderText + ", " + WastedText + (IsExpanded ? ", déplié" : ", replié");
 
     [ObservableProperty]

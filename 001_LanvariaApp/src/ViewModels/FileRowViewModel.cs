@@ -6,8 +6,8 @@ using Lanvaria.Core.Common;
 namespace Lanvaria.App.ViewModels;
 
 /// <summary>
-/// Ligne commune à tout ce qui se coche : une copie dupliquée (§3.3.2), une archive (§3.3.3)
-/// ou un installeur (§3.3.4).
+/// Ligne commune à tout ce qui se coche : une copie dupliquée, une archive
+/// ou un installeur.
 /// </summary>
 public abstract partial class FileRowViewModel : ObservableObject
 {

@@ -3,7 +3,7 @@ using Lanvaria.Core.Scan;
 
 namespace Lanvaria.App.ViewModels;
 
-/// <summary>Une ligne de l'onglet « Installeurs déjà utilisés » (§3.3.4).</summary>
+/// <summary>Une ligne de l'onglet « Installeurs déjà utilisés ».</summary>
 public sealed class InstallerRowViewModel : FileRowViewModel
 {
     public InstallerRowViewModel(DuplicatesViewModel owner, FileEntry entry, DateTime nowUtc, string? protection) : base(owner, entry.FullPath, entry.LogicalSize, protection)

@@ -1,6 +1,6 @@
 namespace Lanvaria.App.ViewModels;
 
-/// <summary>Un seuil d'affichage des contenus (§3.3.6). Aucun seuil n'est jamais suppressif.</summary>
+/// <summary>Un seuil d'affichage des contenus. Aucun seuil n'est jamais suppressif.</summary>
 public sealed record MinSizeOption(long Bytes, string Label)
 {
     /// <summary>

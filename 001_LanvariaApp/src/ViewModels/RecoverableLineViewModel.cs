@@ -26,7 +26,7 @@ public sealed partial class RecoverableLineViewModel : ObservableObject
     /// <summary>The risk level that colors the prefix.</summary>
     public RiskLevel Level { get; }
 
-    /// <summary>En clair in front of the text (spec 12.13): the color alone never conveys the level (design rule 7).</summary>
+    /// <summary>En clair in front of the text: the color alone never conveys the level.</summary>
     public string Label => RiskBadge.LabelFor(Level);
 
     public bool HasHint => Hint is not null;
