@@ -151,7 +151,7 @@ public partial class App : Application
         var handler = new LastResortHandler(
             new CrashLog(CrashLog.DefaultPath, 1024 * 1024),
             message => MessageBox.Show(message, "Lanvaria", MessageBoxButton.OK, MessageBoxImage.Warning),
-            () => Dispatcher.BeginInvoke((Action)(() => Shutdown(1))),
+            () => Dispatcher.BeginInvoke(() => Shutdown(1)),
             () => _cleaningForLastResort?.IsCleaning ?? false);
 
         // The dispatcher exception counts as handled only when the handler says so; otherwise

@@ -418,7 +418,7 @@ public sealed class TreemapControl : FrameworkElement
     private void OnSystemParameterChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
         if (e.PropertyName == nameof(SystemParameters.HighContrast))
-            Dispatcher.BeginInvoke((Action)InvalidateVisual);
+            Dispatcher.BeginInvoke(InvalidateVisual);
     }
 
     private void UpdateToolTip()

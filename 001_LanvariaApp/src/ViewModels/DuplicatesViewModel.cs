@@ -1086,7 +1086,7 @@ public sealed partial class DuplicatesViewModel : ScanAwareViewModel
     // Un jeu d'archives entamé se dit une seule fois, même si la ligne a été raflée par un
     // échec plus haut dans le bilan.
     public IReadOnlyList<string> OutcomeLines => Outcome is null
-        ? (IReadOnlyList<string>)Array.Empty<string>()
+        ? Array.Empty<string>()
         : PartialSetLines.Concat(Outcome.Lines.Where(static l => !l.Contains("définitiv", StringComparison.OrdinalIgnoreCase))).Distinct().ToList();
 
     public bool HasOutcomeLines => OutcomeLines.Count > 0;

@@ -307,7 +307,7 @@ public sealed partial class HistoryViewModel : ObservableObject
             {
                 // Chaque opération lit ses lignes en tâche de fond, avec le même filtre.
                 Operations.Add(new OperationRowViewModel(operation,
-                    id => Task.Run(() => (IReadOnlyList<JournalRow>)_store.Entries(id, filter))));
+                    id => Task.Run(() => _store.Entries(id, filter))));
             }
 
             LoadError = null;

@@ -68,7 +68,7 @@ public partial class ExplorerPage : Page
                                  : System.Windows.Controls.Primitives.PlacementMode.Bottom;
         // Opened from the keyboard, the menu is anchored on the selected row rather
         // than on the list.
-        menu.PlacementTarget = atCursor ? (System.Windows.UIElement)list
+        menu.PlacementTarget = atCursor ? list
             : list.ItemContainerGenerator.ContainerFromItem(list.SelectedItem) as UIElement ?? list;
     }
 
@@ -78,7 +78,7 @@ public partial class ExplorerPage : Page
         // yields null.
         for (DependencyObject? o = source as DependencyObject; o is not null && o != list; o = VisualTreeHelper.GetParent(o))
             if (o is ListViewItem)
-                return list.ItemContainerGenerator.ItemFromContainer((DependencyObject)o);
+                return list.ItemContainerGenerator.ItemFromContainer(o);
         return null;
     }
 

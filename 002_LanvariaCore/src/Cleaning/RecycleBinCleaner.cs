@@ -94,7 +94,7 @@ public sealed class RecycleBinCleaner
         if (opId is long eo)
         {
             // Before and after free space are recorded only when they were measured.
-            try { _journal.EndOperation(eo, measured ? before : (long?)null, measured ? after : (long?)null); }
+            try { _journal.EndOperation(eo, measured ? before : null, measured ? after : null); }
             catch (Exception ex) { journalError ??= CleanExecutor.JournalFailure(ex); }
         }
 

@@ -33,7 +33,7 @@ public sealed class ProcessElevation : IProcessElevation
                 // The result is a 4-byte value where nonzero means elevated. A failed call reports
                 // not elevated.
                 return NativeMethods.GetTokenInformation(identity.Token, TOKEN_ELEVATION,
-                    &elevation, (uint)sizeof(uint), out _) && elevation != 0;
+                    &elevation, sizeof(uint), out _) && elevation != 0;
             }
             catch (Exception) { return false; }
         }

@@ -47,7 +47,7 @@ public sealed class VdfNode
     public bool IsObject => _isObject;
 
     /// <summary>Every key in document order, duplicates included.</summary>
-    public IReadOnlyList<KeyValuePair<string, VdfNode>> Entries => _entries ?? (IReadOnlyList<KeyValuePair<string, VdfNode>>)NoEntries;
+    public IReadOnlyList<KeyValuePair<string, VdfNode>> Entries => _entries ?? NoEntries;
 
     /// <summary>First-wins case-insensitive view for the single-child lookups.</summary>
     public IReadOnlyDictionary<string, VdfNode> Children => _entries is null ? NoChildren : Index();
