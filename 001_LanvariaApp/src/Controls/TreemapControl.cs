@@ -281,22 +281,22 @@ public sealed class TreemapControl : FrameworkElement
         double sizeEm = Res(DetailSizeProperty), sizeLine = Res(DetailLineProperty);
         // While a text-size resource is missing, Res gives 0 and no label is drawn.
         if (nameEm <= 0 || sizeEm <= 0) return;
-        var sizeText = ByteFormat.Format(item.Size);
+        var sizeLabel = ByteFormat.Format(item.Size);
         FormattedText Line(string s, double em, FontWeight? weight = null) => new(s, System.Globalization.CultureInfo.CurrentUICulture,
             FlowDirection.LeftToRight, weight is { } w ? new Typeface(typeface.FontFamily, typeface.Style, w, typeface.Stretch) : typeface, em, brush, dpi);
         var nameText = Line(item.Name, nameEm);
-        var sizeText2 = Line(sizeText, sizeEm, FontWeights.Normal);
+        var sizeText = Line(sizeLabel, sizeEm, FontWeights.Normal);
         // Two lines when the area is tall enough for both, else one line: name and
         // size joined by a dot, or the name alone.
         if (!singleLine && area.Height >= nameLine + sizeLine + 2 * pad
-            && nameText.Width <= inner && sizeText2.Width <= inner)
+            && nameText.Width <= inner && sizeText.Width <= inner)
         {
             dc.DrawText(nameText, new Point(area.X + pad, area.Y + pad));
-            dc.DrawText(sizeText2, new Point(area.X + pad, area.Y + pad + nameLine));
+            dc.DrawText(sizeText, new Point(area.X + pad, area.Y + pad + nameLine));
         }
         else if (area.Height >= nameLine + pad)
         {
-            var joined = Line($"{item.Name} · {sizeText}", nameEm);
+            var joined = Line($"{item.Name} · {sizeLabel}", nameEm);
             if (joined.Width <= inner) dc.DrawText(joined, new Point(area.X + pad, area.Y + pad));
             else if (nameText.Width <= inner) dc.DrawText(nameText, new Point(area.X + pad, area.Y + pad));
         }

@@ -1316,11 +1316,10 @@ public sealed class CleaningSession
         // An item with no refusal of its own takes its group's refusal. If parts A, B and C share
         // a group and only B is refused, A and C get B's reason too, so a set never goes only in
         // part.
-        var items2 = plan.Items.Select(item =>
+        return plan with { Items = plan.Items.Select(item =>
             item.Refusal is null && groups.TryGetValue(item.Path, out var id) && refused.TryGetValue(id, out var why)
                 ? item with { Refusal = why }
-                : item).ToList();
-        return plan with { Items = items2 };
+                : item).ToList() };
     }
 
     private static List<PreviewNote> LeftOutNotes(CleanPlan plan, PlanSpec spec)
@@ -1425,9 +1424,9 @@ public sealed class CleaningSession
     /// </summary>
     private bool IsEmbeddedEquivalent(CacheRule r) =>
         _setup.EmbeddedRules is { } a
-        && a.TryGetValue(r.Id, out var r2) && r2.Mode == r.Mode && r2.RequiresAdmin == r.RequiresAdmin
-        && r2.PermanentDeleteAllowed == r.PermanentDeleteAllowed && r2.Risk == r.Risk
-        && r2.Paths.SequenceEqual(r.Paths, StringComparer.Ordinal);
+        && a.TryGetValue(r.Id, out var embedded) && embedded.Mode == r.Mode && embedded.RequiresAdmin == r.RequiresAdmin
+        && embedded.PermanentDeleteAllowed == r.PermanentDeleteAllowed && embedded.Risk == r.Risk
+        && embedded.Paths.SequenceEqual(r.Paths, StringComparer.Ordinal);
 
     private static bool IsAdminCleaning(CacheFinding f) =>
         f.Rule.RequiresAdmin && f.Rule.Mode is RuleMode.Contents or RuleMode.Folder;

@@ -120,12 +120,12 @@ public sealed partial class CleanConfirmViewModel : ObservableObject
             .Select(i => i.Path).ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Paths are matched case-insensitively, as in every plan lookup in this class. Refused
         // items never count, even if they carry warnings.
-        var kept2 = p.Plan.Items.Where(i => accepted.Contains(i.Path)).ToList();
-        int containsPersonalData = kept2.Count(i => i.MayHoldPersonalData);
+        var acceptedItems = p.Plan.Items.Where(i => accepted.Contains(i.Path)).ToList();
+        int containsPersonalData = acceptedItems.Count(i => i.MayHoldPersonalData);
         // Items already counted as personal data are excluded here, so each item lands in exactly
         // one count. Example: 3 personal and 2 with warnings only gives "3 <noun>s peuvent
         // contenir des données personnelles ; 2 autres portent un avertissement."
-        int atPlan = kept2.Count(i => !i.MayHoldPersonalData && i.Warnings.Count > 0);
+        int atPlan = acceptedItems.Count(i => !i.MayHoldPersonalData && i.Warnings.Count > 0);
         // The plan names its own items, so the sentence fits whatever kind they are.
         var noun = p.Plan.ItemNoun;
         // Uses French grouping of thousands, so 12345 is shown with a space separator instead of a

@@ -199,7 +199,7 @@ public sealed class CheckupService
             // Zero or missing Speed values are ignored and the highest rated speed wins: 3200 and
             // 3600 give 3600. No usable value gives null.
             var speeds = rows.Select(r => SystemChecks.ToInt(r.GetValueOrDefault("Speed")) ?? 0).Where(s => s > 0).ToList();
-            int? sticked = speeds.Count > 0 ? speeds.Max() : null;
+            int? spdMaxMhz = speeds.Count > 0 ? speeds.Max() : null;
 
             string? vendor = null;
             // The board vendor is optional: if this query fails, the RAM check still runs with
@@ -211,7 +211,7 @@ public sealed class CheckupService
             }
             catch (Exception ex) when (ex is not OutOfMemoryException) { }
 
-            return RamCheck.Evaluate(modules, sticked, vendor);
+            return RamCheck.Evaluate(modules, spdMaxMhz, vendor);
         }
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {

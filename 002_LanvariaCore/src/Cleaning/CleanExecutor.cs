@@ -131,18 +131,18 @@ public sealed class CleanExecutor
     internal static (long before, long after, bool Measured) SumFree(
         IReadOnlyDictionary<string, long?> before, IReadOnlyDictionary<string, long?> after)
     {
-        long before0 = 0, after0 = 0;
+        long freeBefore = 0, freeAfter = 0;
         var any = false;
         foreach (var (root, b) in before)
         {
             // A volume counts only when both readings are present. With C:\ at 10 GB before and
             // unreadable after, C:\ adds to neither total, so the report does not show 10 GB lost.
             if (b is not { } b1 || !after.TryGetValue(root, out var a) || a is not { } a1) continue;
-            before0 = Saturating.Add(before0, b1);
-            after0 = Saturating.Add(after0, a1);
+            freeBefore = Saturating.Add(freeBefore, b1);
+            freeAfter = Saturating.Add(freeAfter, a1);
             any = true;
         }
-        return (before0, after0, any);
+        return (freeBefore, freeAfter, any);
     }
 
     /// <summary>
@@ -310,13 +310,13 @@ public sealed class CleanExecutor
             // Read after every run, cancelled or not, so a partial clean still reports what it
             // freed.
             foreach (var root in volumes) after[root] = SafeFree(root);
-            var (before0, after0, measured) = SumFree(before, after);
+            var (freeBefore, freeAfter, measured) = SumFree(before, after);
             // The operation row is closed only after the pending entries have been flushed.
             if (_opId is { } opId && owner._journal is { } jr)
             {
                 // When no volume was measured on both sides, the row stores no readings rather
                 // than two zeros.
-                try { jr.EndOperation(opId, measured ? before0 : null, measured ? after0 : null); }
+                try { jr.EndOperation(opId, measured ? freeBefore : null, measured ? freeAfter : null); }
                 catch (Exception ex) { _journalError ??= JournalFailure(ex); }
             }
 
@@ -324,7 +324,7 @@ public sealed class CleanExecutor
             if (!_cancelled) Report(1.0, force: true);
 
             // The lists are copied, so the report shares none of them with the session.
-            return new CleanReport(_estimated, before0, after0, _lockedBytes, _entries.ToList())
+            return new CleanReport(_estimated, freeBefore, freeAfter, _lockedBytes, _entries.ToList())
             {
                 FreeSpaceMeasured = measured,
                 Method = Method,
@@ -406,16 +406,16 @@ public sealed class CleanExecutor
             // three-character root such as "C:\" keeps its backslash, because "C:" alone means the
             // current folder on that drive.
             fullPath = fullPath.Length > 3 ? fullPath.TrimEnd('\\') : fullPath;
-            if (!Allowed(item, fullPath, out var why2))
-            { Add(Fail(path, CleanFailure.Protected, CleanMessages.Protected(why2!))); return; }
+            if (!Allowed(item, fullPath, out why))
+            { Add(Fail(path, CleanFailure.Protected, CleanMessages.Protected(why!))); return; }
 
             // The file-by-file work — reparse points, deleters, error codes — lives in SafeTreeWalker.
-            var swalker = new SafeTreeWalker(_guard, deleter, Method, Add, ct)
+            var walker = new SafeTreeWalker(_guard, deleter, Method, Add, ct)
             { BeforeOpen = owner.BeforeOpen, BeforeRemove = owner.BeforeRemove, TagReader = owner.TagReader };
             // The walker gets the normalized path the guard just approved, while the executor's
             // own failure entries keep the plan's spelling.
-            swalker.CleanItem(fullPath, item.IsDirectory, item.ContentsOnly);
-            if (swalker.Cancelled) _cancelled = true;
+            walker.CleanItem(fullPath, item.IsDirectory, item.ContentsOnly);
+            if (walker.Cancelled) _cancelled = true;
         }
 
         /// <summary>

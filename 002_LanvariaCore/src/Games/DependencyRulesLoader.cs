@@ -120,14 +120,14 @@ public static class DependencyRulesLoader
             ?? throw new RuleFormatException(FileId, at + ".name", "texte requis, non vide");
         // A field counts toward its form as soon as it is present, whatever its value. Mixing
         // fields of both forms is rejected, and so is having neither.
-        var form1 = item.TryGetProperty("iniFile", out _) || item.TryGetProperty("iniKey", out _);
-        var form2 = item.TryGetProperty("toolPath", out _) || item.TryGetProperty("gameNameContains", out _);
-        if (form1 == form2)
+        var iniForm = item.TryGetProperty("iniFile", out _) || item.TryGetProperty("iniKey", out _);
+        var toolForm = item.TryGetProperty("toolPath", out _) || item.TryGetProperty("gameNameContains", out _);
+        if (iniForm == toolForm)
             throw new RuleFormatException(FileId, at,
                 "exactement une des deux formes : un objet { \"name\", \"iniFile\", \"iniKey\" } " +
                 "ou { \"name\", \"toolPath\", \"gameNameContains\" } est attendu");
 
-        if (form1)
+        if (iniForm)
         {
             var iniFile = Pattern(item, "iniFile", at);
             var iniKey = Text(item, "iniKey", at) ?? throw new RuleFormatException(FileId,
