@@ -295,7 +295,7 @@ public sealed class NameMatcher
                 }
 
                 // Containment: only on strong names (both >= 4 characters).
-                if (Math.Min(a.Length, b.Length) >= 4
+                if (Math.Min(a.Length, b.Length) >= MinContainedLength
                     && (a.Contains(b, StringComparison.Ordinal) || b.Contains(a, StringComparison.Ordinal)))
                 {
                     return "nom contenu dans l'autre";
@@ -430,7 +430,7 @@ public sealed class NameMatcher
             // AllTokens keeps generic words so the other side's subset test can still find them.
             // Significant drops words under three characters, generic words, and, for publishers,
             // legal forms.
-            Significant = tokens.Where(t => t.Length >= 3 && !GenericWords.Contains(t) && !(publisher && PublisherSuffixes.Contains(t))).ToHashSet(StringComparer.Ordinal);
+            Significant = tokens.Where(t => t.Length >= MinTokenLength && !GenericWords.Contains(t) && !(publisher && PublisherSuffixes.Contains(t))).ToHashSet(StringComparer.Ordinal);
         }
 
         public string? Original { get; }
