@@ -47,12 +47,20 @@ public sealed class AppxProvider
 
             if (result.Skipped > 0)
             {
-                // Only unreadable packages make the snapshot incomplete. Location failures just
-                // warn, because the package itself was read.
+                // Unreadable packages make the snapshot incomplete. Location failures just warn,
+                // because the package itself was read.
                 complete = false;
                 warnings.Add(result.Skipped == 1
                     ? "1 appli du Microsoft Store n'a pas pu être lue."
                     : $"{result.Skipped} applis du Microsoft Store n'ont pas pu être lues.");
+            }
+
+            if (result.Errors.Count > result.Skipped + result.LocationFailures)
+            {
+                // Errors that no package count accounts for: the package registry itself could not
+                // be read, so an empty list is no proof that no app is installed.
+                complete = false;
+                warnings.Add($"Paquets Appx illisibles : {string.Join(" ; ", result.Errors)}");
             }
 
             if (result.LocationFailures > 0)

@@ -36,6 +36,24 @@ public class LeftoverRuleTests
         Assert.Equal(expected, match?.Rule ?? AssociationRule.None);
     }
 
+    [Fact]
+    public void A_store_inventory_read_with_errors_leaves_the_installed_list_incomplete()
+    {
+        var appx = new AppxProvider(new UnreadableStore());
+
+        var installed = InstalledSnapshot.From(new InstalledProgramsProvider(new InMemoryRegistry()), appx);
+
+        Assert.False(installed.Complete);
+        Assert.Contains(appx.Warnings, w => w.Contains("Accès refusé"));
+    }
+
+    private sealed class UnreadableStore : IAppxSource
+    {
+        public IReadOnlyList<AppxPackageInfo> GetPackages() => [];
+
+        public AppxReadResult Read() => new([], 0, ["Accès refusé"]);
+    }
+
     [Theory]
     [InlineData("Microsoft", FolderLocations.RoamingAppData, AssociationRule.SystemFolder)]
     [InlineData("Microsoft", FolderLocations.LocalLowAppData, AssociationRule.SystemFolder)]
